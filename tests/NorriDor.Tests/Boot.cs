@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Bootstrap;
+using NorriDor;
+using UnityEngine;
+using Xunit;
+
+// The engine stand-in runs on one thread, and the plug-in is loaded once per run.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NorriDor.Tests
+{
+    /// <summary>
+    /// Loads the plug-in as BepInEx does, once for the whole run: a BepInEx folder of its own, the
+    /// chainloader's start, NorriDor's Plugin and a second suite mod whose Awake throws, then the
+    /// game's start and the first frame.
+    /// </summary>
+    public static class Boot
+    {
+        public static string Root { get; private set; }
+        /// <summary>LogOutput.log as it stood when Awake had run, before the first frame.</summary>
+        public static string LogAfterAwake { get; private set; }
+        public static PluginInfo Info { get; private set; }
+
+        public static void Up()
+        {
+            if (Root != null) return;
+            Root = Path.Combine(Path.GetTempPath(), "norridor-tests-" + Guid.NewGuid().ToString("N"), "BepInEx");
+            Paths.SetRoot(Root);
+            Chainloader.Initialize();
+            Info = Chainloader.LoadPlugin(typeof(Plugin));
+            Chainloader.LoadPlugin(typeof(Broken));
+            LogAfterAwake = Read("LogOutput.log");
+            Game.Boot();
+            Host.Frame();
+        }
+
+        public static string Read(string name) => RhSupport.ReadShared(Path.Combine(Root, name), 1 << 26);
+
+        [BepInPlugin("welnelix.broken", "Broken", "0.1.0")]
+        public class Broken : BaseUnityPlugin
+        {
+            void Awake() => throw new InvalidOperationException("broken on purpose");
+        }
+    }
+}
