@@ -49,7 +49,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
         public void Invoke()
         {
             foreach (var d in Targets()) ((UnityAction)d)();
@@ -60,7 +59,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
         public void Invoke(T0 arg0)
         {
             foreach (var d in Targets()) ((UnityAction<T0>)d)(arg0);
@@ -89,13 +87,6 @@ namespace UnityEngine.EventSystems
     {
         public BaseEventData(EventSystem eventSystem) { this.eventSystem = eventSystem; }
         public EventSystem eventSystem { get; }
-        public bool used { get; private set; }
-        public void Use() => used = true;
-        public GameObject selectedObject
-        {
-            get => eventSystem != null ? eventSystem.currentSelectedGameObject : null;
-            set => eventSystem?.SetSelectedGameObject(value, this);
-        }
     }
 
     public class PointerEventData : BaseEventData
@@ -106,17 +97,11 @@ namespace UnityEngine.EventSystems
 
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public int clickCount { get; set; }
-        public GameObject pointerPress { get; set; }
-        public GameObject pointerEnter { get; set; }
     }
 
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
-        public int depth;
-        public Vector2 screenPosition;
     }
 
     public class BaseRaycaster : UIBehaviour { }
@@ -167,7 +152,7 @@ namespace UnityEngine.EventSystems
                 hits.Add((g, depth, g.transform.GetSiblingIndex()));
             }
             foreach (var h in hits.OrderByDescending(h => h.depth).ThenByDescending(h => h.order))
-                raycastResults.Add(new RaycastResult { gameObject = h.g.gameObject, depth = h.depth, screenPosition = eventData.position });
+                raycastResults.Add(new RaycastResult { gameObject = h.g.gameObject });
         }
     }
 

@@ -16,10 +16,8 @@
 //   Host.SetStick(string stick, Vector2 v)  "leftStick" / "rightStick" (or "dpad"); (0,0) lets go
 //   Host.Click(GameObject go)            a left mouse click on go: pointer down (to go or the nearest parent that
 //                                        takes it, selecting it), up, click, as the input module sends them
-//   Host.RightClick(GameObject go)       the same with the right button (no selection)
 //   Host.Submit(GameObject go)           the submit key on go (as on the selected object)
 //   Host.Type(GameObject go, string text) a player clicking into go's TMP_InputField, typing text and ending the edit
-//   Screen.SetResolution(w, h, full)     (Unity's own call) the screen size; 1920x1080 until set
 using System;
 using TMPro;
 using UnityEngine.EventSystems;
@@ -52,7 +50,7 @@ namespace UnityEngine
         public static Gamepad ConnectGamepad(string product = "Xbox Controller", string manufacturer = "Microsoft")
         {
             DisconnectGamepad();
-            var g = new Gamepad { description = new InputDeviceDescription { product = product, manufacturer = manufacturer, deviceClass = "Gamepad" } };
+            var g = new Gamepad { description = new InputDeviceDescription { product = product, manufacturer = manufacturer } };
             g.displayName = product;
             InputDevice.Connected.Add(g);
             Gamepad.current = g;
@@ -82,21 +80,17 @@ namespace UnityEngine
         // The scene's EventSystem, as every game scene has one.
         static EventSystem Events => EventSystem.current ?? new GameObject("EventSystem", typeof(EventSystem)).GetComponent<EventSystem>();
 
-        public static void Click(GameObject go) => Press(go, PointerEventData.InputButton.Left);
-        public static void RightClick(GameObject go) => Press(go, PointerEventData.InputButton.Right);
-
-        static void Press(GameObject go, PointerEventData.InputButton button)
+        public static void Click(GameObject go)
         {
             if (go == null) throw new ArgumentNullException(nameof(go));
             var es = Events;
             var at = go.transform is RectTransform rt ? Centre(rt) : (Vector2)go.transform.position;
-            var ped = new PointerEventData(es) { button = button, position = at, clickCount = 1, pointerEnter = go };
-            // A left press on anything but the selected control takes the selection off it first.
-            if (button == PointerEventData.InputButton.Left && ExecuteEvents.GetEventHandler<ISelectHandler>(go) != es.currentSelectedGameObject)
+            var ped = new PointerEventData(es) { button = PointerEventData.InputButton.Left, position = at };
+            // A press on anything but the selected control takes the selection off it first.
+            if (ExecuteEvents.GetEventHandler<ISelectHandler>(go) != es.currentSelectedGameObject)
                 es.SetSelectedGameObject(null, ped);
             var pressed = ExecuteEvents.ExecuteHierarchy(go, ped, ExecuteEvents.pointerDownHandler)
                 ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
-            ped.pointerPress = pressed;
             if (pressed == null) return;
             ExecuteEvents.Execute(pressed, ped, ExecuteEvents.pointerUpHandler);
             if (ExecuteEvents.GetEventHandler<IPointerClickHandler>(go) == pressed)

@@ -33,9 +33,6 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !before.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && before.Contains(key);
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown => held.Any(k => !before.Contains(k));
-        public static Vector3 mousePosition => InputSystem.Mouse.current.position.ReadValue();
 
         internal static void NextFrame()
         {
@@ -64,8 +61,6 @@ namespace UnityEngine.InputSystem
 
     public struct InputDeviceDescription
     {
-        public string interfaceName { get; set; }
-        public string deviceClass { get; set; }
         public string manufacturer { get; set; }
         public string product { get; set; }
     }
@@ -80,7 +75,6 @@ namespace UnityEngine.InputSystem
 
         public IReadOnlyList<InputControl> allControls => controls;
         public InputDeviceDescription description { get; internal set; }
-        public bool added => Connected.Contains(this);
         /// <summary>A control of this device changed at the start of this frame.</summary>
         public bool wasUpdatedThisFrame => updated == Time.frameCount;
 
@@ -169,20 +163,15 @@ namespace UnityEngine.InputSystem
             position.Build();
             delta = Add<Vector2Control>("delta");
             delta.Build();
-            scroll = Add<Vector2Control>("scroll");
-            scroll.Build();
             leftButton = Add<ButtonControl>("leftButton");
             rightButton = Add<ButtonControl>("rightButton");
-            middleButton = Add<ButtonControl>("middleButton");
             Connected.Add(this);
         }
 
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
-        public Vector2Control scroll { get; }
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
-        public ButtonControl middleButton { get; }
     }
 
     public class Keyboard : InputDevice
@@ -220,8 +209,8 @@ namespace UnityEngine.InputSystem.Controls
 
     public class ButtonControl : AxisControl
     {
-        public float pressPoint = -1f;
-        float Point => pressPoint > 0f ? pressPoint : 0.5f;
+        // Unity's default press point.
+        const float Point = 0.5f;
 
         public bool isPressed => now >= Point;
         public bool wasPressedThisFrame => now >= Point && was < Point;

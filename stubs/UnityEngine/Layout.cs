@@ -37,7 +37,6 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
         public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
     }
 
     /// <summary>Implemented by the texts, whose preferred size comes from their content.</summary>
@@ -216,11 +215,9 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-        public ScreenMatchMode screenMatchMode { get; set; }
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
 
@@ -230,11 +227,9 @@ namespace UnityEngine.UI
             {
                 case ScaleMode.ConstantPixelSize: return scaleFactor;
                 case ScaleMode.ScaleWithScreenSize:
-                    float w = Screen.width / referenceResolution.x, h = Screen.height / referenceResolution.y;
-                    if (screenMatchMode == ScreenMatchMode.Expand) return Mathf.Min(w, h);
-                    if (screenMatchMode == ScreenMatchMode.Shrink) return Mathf.Max(w, h);
-                    float log = Mathf.Lerp((float)Math.Log(w, 2), (float)Math.Log(h, 2), matchWidthOrHeight);
-                    return (float)Math.Pow(2, log);
+                    // Matched between width and height in log space, as Unity's does.
+                    double w = Math.Log(Screen.width / referenceResolution.x, 2), h = Math.Log(Screen.height / referenceResolution.y, 2);
+                    return (float)Math.Pow(2, w + (h - w) * Mathf.Clamp01(matchWidthOrHeight));
                 default: return own;
             }
         }
@@ -274,10 +269,11 @@ namespace UnityEngine.UI
             return d;
         }
 
-        static void Run(IEnumerable<UIBehaviour> which)
+        internal static void RunAll()
         {
+            Controllers.RemoveAll(c => c.destroyed);
             // Parents before children; on one object its fitter before its group.
-            foreach (var c in which.Where(c => c.isActiveAndEnabled).OrderBy(c => Depth(c.transform)).ThenBy(c => c is LayoutGroup ? 1 : 0).ToList())
+            foreach (var c in Controllers.Where(c => c.isActiveAndEnabled).OrderBy(c => Depth(c.transform)).ThenBy(c => c is LayoutGroup ? 1 : 0).ToList())
             {
                 try
                 {
@@ -286,18 +282,6 @@ namespace UnityEngine.UI
                 }
                 catch (Exception e) { Debug.LogException(e); }
             }
-        }
-
-        internal static void RunAll()
-        {
-            Controllers.RemoveAll(c => c.destroyed);
-            Run(Controllers.ToArray());
-        }
-
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
-        {
-            Controllers.RemoveAll(c => c.destroyed);
-            Run(Controllers.Where(c => c.transform.IsChildOf(layoutRoot)).ToArray());
         }
     }
 }

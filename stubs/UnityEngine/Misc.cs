@@ -12,20 +12,16 @@ namespace UnityEngine
     {
         public static int frameCount { get; private set; }
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
 
         internal static void Advance(float dt)
         {
             frameCount++;
             unscaledDeltaTime = dt;
-            deltaTime = dt * timeScale;
             unscaledTime += dt;
-            time += deltaTime;
+            time += dt;
             realtimeSinceStartup += dt;
         }
     }
@@ -48,24 +44,17 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
+        public static int width => 1920;
+        public static int height => 1080;
+        public static FullScreenMode fullScreenMode => FullScreenMode.FullScreenWindow;
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
-
-        public static void SetResolution(int w, int h, bool fullscreen)
-        {
-            width = w;
-            height = h;
-            fullScreenMode = fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
-        }
     }
 
     public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public static class Application
     {
@@ -74,15 +63,7 @@ namespace UnityEngine
         /// <summary>Every Debug.Log* message; without a listener the messages go to the console.</summary>
         public static event LogCallback logMessageReceived;
 
-        public static string version { get; set; } = "0.221.4";
-        public static string productName { get; set; } = "Valheim";
-        public static string companyName { get; set; } = "IronGate";
         public static string unityVersion => "2022.3.62f1";
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "unity-standin", "persistent");
-        public static string dataPath { get; set; } = AppContext.BaseDirectory;
-        public static bool isFocused { get; set; } = true;
-        public static bool isPlaying => true;
-        public static bool isBatchMode => true;
         public static int targetFrameRate { get; set; } = -1;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
 
@@ -91,8 +72,6 @@ namespace UnityEngine
 
         /// <summary>There is no shell to hand the address to; it is logged.</summary>
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
-
-        public static void Quit() { }
 
         internal static void Log(string text, string stack, LogType type)
         {
@@ -105,11 +84,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context)
             => Application.Log(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
@@ -140,18 +116,12 @@ namespace UnityEngine
         static readonly Dictionary<string, object> prefs = new Dictionary<string, object>();
 
         public static bool HasKey(string key) => prefs.ContainsKey(key);
-        public static void DeleteKey(string key) => prefs.Remove(key);
-        public static void DeleteAll() => prefs.Clear();
-        public static void Save() { }
         public static void SetInt(string key, int value) => prefs[key] = value;
         public static void SetFloat(string key, float value) => prefs[key] = value;
-        public static void SetString(string key, string value) => prefs[key] = value;
         public static int GetInt(string key) => GetInt(key, 0);
         public static int GetInt(string key, int defaultValue) => prefs.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         public static float GetFloat(string key) => GetFloat(key, 0f);
         public static float GetFloat(string key, float defaultValue) => prefs.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
-        public static string GetString(string key) => GetString(key, "");
-        public static string GetString(string key, string defaultValue) => prefs.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
     }
 
     public static class Resources
@@ -190,19 +160,12 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public bool isReadable => readable;
 
         public void SetPixels32(Color32[] colors)
         {
             if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
             if (colors == null || colors.Length != pixels.Length) throw new ArgumentException("SetPixels32 called with invalid number of pixels in the array");
             Array.Copy(colors, pixels, pixels.Length);
-        }
-
-        public Color32[] GetPixels32()
-        {
-            if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
-            return (Color32[])pixels.Clone();
         }
 
         public void Apply() => Apply(true, false);
@@ -214,12 +177,10 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-            => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+            => new Sprite { texture = texture, rect = rect };
     }
 
     public sealed class Shader : Object
@@ -232,7 +193,6 @@ namespace UnityEngine
     public class Material : Object
     {
         public Material(Shader shader) { this.shader = shader; }
-        public Material(Material source) { shader = source.shader; name = source.name; }
 
         public Shader shader { get; set; }
     }
@@ -242,7 +202,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { OpenGLES2 = 8, Direct3D11 = 2, Null = 4, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
+    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, Vulkan = 21 }
 }
 
 namespace UnityEngine.Profiling
@@ -256,10 +216,10 @@ namespace UnityEngine.Profiling
 
 namespace Unity.Profiling
 {
-    public enum ProfilerMarkerDataUnit : byte { Undefined = 0, TimeNanoseconds = 1, Bytes = 2, Count = 3, Percent = 4, FrequencyHz = 5 }
+    public enum ProfilerMarkerDataUnit : byte { Undefined = 0, TimeNanoseconds = 1 }
 
     [Flags]
-    public enum ProfilerRecorderOptions { None = 0, SumAllSamplesInFrame = 1, WrapAroundWhenCapacityReached = 2, CollectOnlyOnCurrentThread = 4, StartImmediately = 8, KeepAliveDuringDomainReload = 16, GpuRecorder = 32, Default = 24 }
+    public enum ProfilerRecorderOptions { None = 0, Default = 24 }
 
     public readonly struct ProfilerCategory
     {
@@ -273,7 +233,6 @@ namespace Unity.Profiling
         public static ProfilerCategory Animation => new ProfilerCategory("Animation");
         public static ProfilerCategory Loading => new ProfilerCategory("Loading");
         public static ProfilerCategory Internal => new ProfilerCategory("Internal");
-        public static ProfilerCategory Memory => new ProfilerCategory("Memory");
     }
 
     /// <summary>There is no engine profiler here: every recorder is not Valid and reads nothing.</summary>
@@ -284,7 +243,6 @@ namespace Unity.Profiling
 
         public bool Valid => false;
         public long LastValue => 0;
-        public long CurrentValue => 0;
         public ProfilerMarkerDataUnit UnitType => ProfilerMarkerDataUnit.Undefined;
         public void Dispose() { }
     }

@@ -13,8 +13,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
 
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public class Object
     {
         internal int id;
@@ -26,8 +24,6 @@ namespace UnityEngine
         public Object() { Engine.Register(this); }
 
         public virtual string name { get => objName; set => objName = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         static bool Dead(Object o) => o is null || o.destroyed;
@@ -87,8 +83,6 @@ namespace UnityEngine
             return (sortMode == FindObjectsSortMode.InstanceID ? found.OrderBy(o => o.id) : found).ToArray();
         }
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     public class ScriptableObject : Object
@@ -212,10 +206,7 @@ namespace UnityEngine
         public bool isActiveAndEnabled => !destroyed && on && go != null && go.activeInHierarchy;
     }
 
-    public class MonoBehaviour : Behaviour
-    {
-        public static void print(object message) => Debug.Log(message);
-    }
+    public class MonoBehaviour : Behaviour { }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
@@ -230,9 +221,6 @@ namespace UnityEngine
         public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 
     /// <summary>The engine's bookkeeping: the object registry, messages, destroys, copies and the frame.</summary>
     internal static class Engine

@@ -20,13 +20,9 @@ namespace TMPro
         CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196,
     }
 
-    public enum HorizontalAlignmentOptions { Left = 1, Center = 2, Right = 4, Justified = 8, Flush = 16, Geometry = 32 }
     public enum VerticalAlignmentOptions { Top = 256, Middle = 512, Bottom = 1024, Baseline = 2048, Geometry = 4096, Capline = 8192 }
     public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
     public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
-
-    [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
 
     public abstract class TMP_Asset : ScriptableObject
     {
@@ -48,7 +44,6 @@ namespace TMPro
     {
         public static TMP_SpriteAsset defaultSpriteAsset { get; set; }
         public static string defaultSpriteAssetPath => "Sprite Assets/";
-        public static TMP_FontAsset defaultFontAsset { get; set; }
     }
 
     public abstract class TMP_Text : MaskableGraphic, ISizedByContent
@@ -67,14 +62,12 @@ namespace TMPro
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
-        public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
         public Vector4 margin { get; set; }
         public float characterSpacing { get; set; }
-        public float lineSpacing { get; set; }
         public TMP_SpriteAsset spriteAsset { get; set; }
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; }
@@ -83,12 +76,6 @@ namespace TMPro
         {
             get => color.a;
             set { var c = color; c.a = value; color = c; }
-        }
-
-        public HorizontalAlignmentOptions horizontalAlignment
-        {
-            get => (HorizontalAlignmentOptions)((int)alignment & 0xFF);
-            set => alignment = (TextAlignmentOptions)(((int)alignment & ~0xFF) | (int)value);
         }
 
         public VerticalAlignmentOptions verticalAlignment
@@ -110,17 +97,11 @@ namespace TMPro
         /// <summary>The size the text needs: without wrapping one line per line of text; wrapped to `width` when it wraps and width is above 0.</summary>
         public Vector2 GetPreferredValues(string text, float width, float height)
             => TextSize.Of(text, Size, Wraps ? width : 0f, richText) + new Vector2(margin.x + margin.z, margin.y + margin.w);
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(text, width, height);
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, 0f, 0f);
-        public Vector2 GetPreferredValues() => GetPreferredValues(text, 0f, 0f);
 
         public float preferredWidth => GetPreferredValues(text, 0f, 0f).x;
         public float preferredHeight => GetPreferredValues(text, rectTransform.rect.width - margin.x - margin.z, 0f).y;
 
         Vector2 ISizedByContent.PreferredFor(float width) => new Vector2(preferredWidth, GetPreferredValues(text, width - margin.x - margin.z, 0f).y);
-
-        public void ForceMeshUpdate() { }
-        public void SetText(string sourceText) => text = sourceText;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -132,10 +113,8 @@ namespace TMPro
         {
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
 
             public string text { get; set; }
-            public Sprite image { get; set; }
         }
 
         [Serializable]
@@ -147,7 +126,6 @@ namespace TMPro
         public TMP_Text captionText { get; set; }
         public TMP_Text itemText { get; set; }
         public RectTransform template { get; set; }
-        public Image captionImage { get; set; }
         public List<OptionData> options { get; set; } = new List<OptionData>();
 
         public int value { get => current; set => Set(value, true); }
@@ -167,7 +145,6 @@ namespace TMPro
         {
             var o = options.Count > 0 && current >= 0 && current < options.Count ? options[current] : null;
             if (captionText != null) captionText.text = o?.text ?? "";
-            if (captionImage != null) captionImage.sprite = o?.image;
         }
 
         public void ClearOptions()
@@ -183,15 +160,8 @@ namespace TMPro
             RefreshShownValue();
         }
 
-        public void AddOptions(List<OptionData> list)
-        {
-            options.AddRange(list);
-            RefreshShownValue();
-        }
-
-        /// <summary>Nothing opens here; a list opened by the player ends with the chosen `value` set.</summary>
+        /// <summary>No list opens here; the player's choice from it is `value` being set.</summary>
         public void Show() { }
-        public void Hide() { }
 
         public virtual void OnPointerClick(PointerEventData eventData) { if (IsActive() && IsInteractable()) Show(); }
         public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) Show(); }
@@ -207,7 +177,6 @@ namespace TMPro
         public class OnChangeEvent : UnityEvent<string> { }
 
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
         string content = "";
@@ -216,7 +185,6 @@ namespace TMPro
 
         public RectTransform textViewport { get; set; }
         public TMP_Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
         public LineType lineType { get; set; }
         public bool isFocused => focused;
 
@@ -269,11 +237,7 @@ namespace TMPro
         public virtual void OnSubmit(BaseEventData eventData)
         {
             if (!focused) ActivateInputField();
-            else
-            {
-                onSubmit.Invoke(content);
-                DeactivateInputField();
-            }
+            else DeactivateInputField();
         }
     }
 }

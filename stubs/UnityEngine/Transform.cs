@@ -18,7 +18,6 @@ namespace UnityEngine
         internal Transform() { }
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public int GetSiblingIndex() => parentT != null ? parentT.children.IndexOf(this) : 0;
@@ -79,7 +78,6 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => pos; set => pos = value; }
         public virtual Vector3 localScale { get => scale; set => scale = value; }
         public Quaternion localRotation { get => rot; set => rot = value; }
-        public Quaternion rotation { get => rot; set => rot = value; }
         public Vector3 lossyScale => parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
 
         public Vector3 position
@@ -114,9 +112,10 @@ namespace UnityEngine
             foreach (var ch in children) ch.parentT = t;
             children = new List<Transform>();
             parentT = null;
-            t.pos = pos; t.scale = scale; t.rot = rot;
-            var g = go;
-            Engine.Attach(g, t);
+            t.scale = scale;
+            t.rot = rot;
+            Engine.Attach(go, t);
+            t.localPosition = pos;
             Engine.Gone(this);
         }
 
@@ -276,7 +275,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
 
         /// <summary>No Canvas above it.</summary>
         public bool isRootCanvas

@@ -13,15 +13,11 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
         public RectTransform rectTransform => (RectTransform)transform;
         public Canvas canvas => GetComponentInParent<Canvas>(true);
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
@@ -35,11 +31,9 @@ namespace UnityEngine.UI
         public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public int fillOrigin { get; set; }
         public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
-        public bool preserveAspect { get; set; }
     }
 
     public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
 
     /// <summary>Text sizes by a plain estimate: each character half the font size wide, each line 1.2 font sizes tall.</summary>
     internal static class TextSize
@@ -75,8 +69,6 @@ namespace UnityEngine.UI
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
         public HorizontalWrapMode horizontalOverflow { get; set; }
-        public VerticalWrapMode verticalOverflow { get; set; }
-        public TextAnchor alignment { get; set; }
 
         public float preferredWidth => TextSize.Of(text, fontSize, 0f, supportRichText).x;
         public float preferredHeight
@@ -99,30 +91,19 @@ namespace UnityEngine.UI
     {
         public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
-        public Color pressedColor { get; set; }
-        public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
         public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = new Color32(255, 255, 255, 255),
             highlightedColor = new Color32(245, 245, 245, 255),
-            pressedColor = new Color32(200, 200, 200, 255),
-            selectedColor = new Color32(245, 245, 245, 255),
-            disabledColor = new Color32(200, 200, 200, 128),
             colorMultiplier = 1f,
-            fadeDuration = 0.1f,
         };
     }
 
     public struct SpriteState
     {
         public Sprite highlightedSprite { get; set; }
-        public Sprite pressedSprite { get; set; }
-        public Sprite selectedSprite { get; set; }
-        public Sprite disabledSprite { get; set; }
     }
 
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
@@ -135,7 +116,6 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public SpriteState spriteState { get; set; }
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public Animator animator => GetComponent<Animator>();
 
         // The pointer's state over this control.
@@ -201,19 +181,12 @@ namespace UnityEngine.UI
         public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
-    public class ToggleGroup : UIBehaviour
-    {
-        public bool allowSwitchOff { get; set; }
-    }
-
     public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
     {
         [Serializable]
         public class ToggleEvent : UnityEvent<bool> { }
 
         public ToggleEvent onValueChanged = new ToggleEvent();
-        public Graphic graphic;
-        public ToggleGroup group;
         bool on;
 
         public bool isOn
@@ -228,7 +201,6 @@ namespace UnityEngine.UI
         {
             if (on == value) return;
             on = value;
-            if (graphic != null) graphic.enabled = value;
             if (notify) onValueChanged.Invoke(value);
         }
 
@@ -253,8 +225,6 @@ namespace UnityEngine.UI
         public class SliderEvent : UnityEvent<float> { }
 
         public SliderEvent onValueChanged = new SliderEvent();
-        public RectTransform fillRect;
-        public RectTransform handleRect;
         float min, max = 1f, current;
         bool whole;
 
@@ -263,11 +233,6 @@ namespace UnityEngine.UI
         public float maxValue { get => max; set { max = value; Set(current, true); } }
         public bool wholeNumbers { get => whole; set { whole = value; Set(current, true); } }
         public float value { get => current; set => Set(value, true); }
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(min, max) ? 0f : Mathf.InverseLerp(min, max, current);
-            set => this.value = Mathf.Lerp(min, max, value);
-        }
 
         public void SetValueWithoutNotify(float input) => Set(input, false);
 
@@ -289,7 +254,6 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
         public MovementType movementType { get; set; } = MovementType.Elastic;
 
