@@ -76,8 +76,14 @@ namespace UnityEngine
         internal static void Log(string text, string stack, LogType type)
         {
             var l = logMessageReceived;
-            if (l != null) l(text, stack, type);
-            else Console.WriteLine(text);
+            if (l == null)
+            {
+                Console.WriteLine(text);
+                return;
+            }
+            // A failing listener does not stop the message's sender, as in Unity.
+            try { l(text, stack, type); }
+            catch (Exception e) { Console.WriteLine("Log listener failed: " + e.Message); }
         }
     }
 

@@ -69,12 +69,11 @@ namespace UnityEngine
         // There are no scene loads here; the mark is kept only.
         public static void DontDestroyOnLoad(Object target) { if (!Dead(target)) target.keep = true; }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent);
-        // The copy keeps its local placement under the parent in either case (no rotation is modelled).
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Engine.Clone(original, parent);
-        public static Object Instantiate(Object original) => Engine.Clone(original, null);
-        public static Object Instantiate(Object original, Transform parent) => Engine.Clone(original, parent);
+        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false);
+        /// <summary>Under the parent the copy keeps the original's local placement, or with instantiateInWorldSpace its world place.</summary>
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+            => (T)Engine.Clone(original, parent, instantiateInWorldSpace);
 
         /// <summary>Live objects on active GameObjects (or live GameObjects that are active); assets are not scene objects.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -373,7 +372,7 @@ namespace UnityEngine
 
         // ---- Instantiate
 
-        internal static Object Clone(Object original, Transform parent)
+        internal static Object Clone(Object original, Transform parent, bool inWorldSpace)
         {
             if (original is null || original.destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
             var map = new Dictionary<Object, Object>();
@@ -400,7 +399,11 @@ namespace UnityEngine
             }
             finally { building--; }
             root.name = srcGo.name + "(Clone)";
-            if (parent != null) root.tr.Link(parent, -1);
+            if (parent != null)
+            {
+                root.tr.Link(parent, -1);
+                if (inWorldSpace) root.tr.Place(srcGo.tr.position, srcGo.tr.lossyScale);
+            }
             if (root.activeInHierarchy) Flip(root, true);
             return map[original];
         }

@@ -132,11 +132,11 @@ namespace TMPro
 
         public void SetValueWithoutNotify(int input) => Set(input, false);
 
+        // As TextMeshPro's: nothing happens without options or for the current value; any other is clamped and raised.
         void Set(int v, bool notify)
         {
-            v = Mathf.Clamp(v, 0, options.Count - 1);
-            if (current == v) return;
-            current = v;
+            if (v == current || options.Count == 0) return;
+            current = Mathf.Clamp(v, 0, options.Count - 1);
             RefreshShownValue();
             if (notify) onValueChanged.Invoke(current);
         }

@@ -37,8 +37,13 @@ namespace UnityEngine
             if (p == this || (p != null && p.IsChildOf(this))) return;
             Vector3 world = position, lossy = lossyScale;
             Engine.ChangeActive(go, () => Link(p, -1));
-            if (!worldPositionStays) return;
-            var ps = p != null ? p.lossyScale : Vector3.one;
+            if (worldPositionStays) Place(world, lossy);
+        }
+
+        /// <summary>Puts this transform at a world position and scale under its present parent.</summary>
+        internal void Place(Vector3 world, Vector3 lossy)
+        {
+            var ps = parentT != null ? parentT.lossyScale : Vector3.one;
             localScale = new Vector3(Div(lossy.x, ps.x), Div(lossy.y, ps.y), Div(lossy.z, ps.z));
             position = world;
         }
