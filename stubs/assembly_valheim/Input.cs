@@ -63,7 +63,7 @@ public class Localization
 /// in the selected language.
 public class Localize : MonoBehaviour
 {
-    private string m_key;
+    [System.NonSerialized] private string m_key;   // read at Awake, not saved: a copy reads its own text
 
     private void Awake() => RefreshLocalization();
 
