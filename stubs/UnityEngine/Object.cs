@@ -54,8 +54,7 @@ namespace UnityEngine
             Engine.Doomed.Add((obj, Time.time + Math.Max(0f, t)));
         }
 
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (Dead(obj)) return;
             if (obj is Transform)
@@ -81,7 +80,6 @@ namespace UnityEngine
             var found = Engine.Alive().OfType<T>().Where(o => o is GameObject g ? g.activeInHierarchy : o is Component c && c.go != null && c.go.activeInHierarchy);
             return (sortMode == FindObjectsSortMode.InstanceID ? found.OrderBy(o => o.id) : found).ToArray();
         }
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
     }
 
     public class ScriptableObject : Object
@@ -95,7 +93,6 @@ namespace UnityEngine
         internal Transform tr;
         internal bool self = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -107,9 +104,6 @@ namespace UnityEngine
         }
 
         public Transform transform => tr;
-        public GameObject gameObject => this;
-        public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => self;
         public bool activeInHierarchy => self && (tr.parentT == null || tr.parentT.go.activeInHierarchy);
 
@@ -132,7 +126,6 @@ namespace UnityEngine
             foreach (var c in comps) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => comps.Where(c => !c.destroyed).OfType<T>().ToArray();
 
         // Depth first, this object first; without includeInactive only active objects are searched.
@@ -152,9 +145,7 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Below(includeInactive).OfType<T>().FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Below(includeInactive).OfType<T>().ToArray();
         public Component GetComponentInChildren(Type type, bool includeInactive)
             => Below(includeInactive).FirstOrDefault(type.IsInstanceOfType);
@@ -172,18 +163,12 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.tr;
         public override string name { get => go != null ? go.name : base.name; set { if (go != null) go.name = value; } }
-        public string tag { get => go.tag; set => go.tag = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
-        public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => go.GetComponentInChildren(type, includeInactive);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => go.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
     }
@@ -410,7 +395,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(src.name) { layer = src.layer, tag = src.tag };
+            var g = new GameObject(src.name);
             g.self = src.self;
             if (src.tr is RectTransform) g.tr.Become(new RectTransform());
             map[src] = g;
