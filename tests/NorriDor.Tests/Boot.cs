@@ -13,7 +13,7 @@ namespace NorriDor.Tests
 {
     /// <summary>
     /// Loads the plug-in as BepInEx does, once for the whole run: a BepInEx folder of its own, the
-    /// chainloader's start, NorriDor's Plugin and a second suite mod whose Awake throws, then the
+    /// chainloader's start (with Clean log on), NorriDor's Plugin and a second suite mod whose Awake throws, then the
     /// game's start and the first frame.
     /// </summary>
     public static class Boot
@@ -29,6 +29,11 @@ namespace NorriDor.Tests
             Root = Path.Combine(Path.GetTempPath(), "norridor-tests-" + Guid.NewGuid().ToString("N"), "BepInEx");
             Paths.SetRoot(Root);
             Chainloader.Initialize();
+            // A player who turned Clean log on, and a boot that logged before NorriDor loaded.
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), "[Log]\nClean log = true\n");
+            var early = BepInEx.Logging.Logger.CreateLogSource("Early");
+            early.LogInfo("early chatter");
+            early.LogWarning("early warning");
             Info = Chainloader.LoadPlugin(typeof(Plugin));
             Chainloader.LoadPlugin(typeof(Broken));
             LogAfterAwake = Read("LogOutput.log");

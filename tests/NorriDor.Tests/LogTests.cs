@@ -24,8 +24,10 @@ namespace NorriDor.Tests
                 RhLogFilter.Cleanup.Value = false;
                 Src.LogInfo(id + " whole again");
             }
-            finally { RhLogFilter.Cleanup.Value = false; }
+            finally { RhLogFilter.Cleanup.Value = true; }
             string n = Environment.NewLine, clean = Boot.Read("LogOutput.log"), full = Boot.Read("LogOutput_full.log");
+            Assert.StartsWith($"[Warning:     Early] early warning{n}[Info   :   BepInEx] Loading [NorriDor 1.7.1]{n}", clean);
+            Assert.Contains("early chatter", full);
             Assert.Contains($"] {id} odd{n}[Warning:  LogTests] (the line above repeated 2×){n}" +
                 $"[Info   :  LogTests] {id} Thing loaded{n}[Error  :  LogTests] {id} boom{n}[Info   :  LogTests] {id} whole again{n}", clean);
             Assert.DoesNotContain(id + " chatter", clean);
@@ -60,7 +62,7 @@ namespace NorriDor.Tests
                 RhLogFilter.Bypass = bypass;
                 Logger.CreateLogSource(source).Log(level, text.Replace("#", id));
             }
-            finally { RhLogFilter.Bypass = false; RhLogFilter.Cleanup.Value = false; }
+            finally { RhLogFilter.Bypass = false; RhLogFilter.Cleanup.Value = true; }
             Assert.Equal(kept, Boot.Read("LogOutput.log").Contains(id));
         }
 
