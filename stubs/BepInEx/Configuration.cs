@@ -66,13 +66,6 @@ namespace BepInEx.Configuration
         }
 
         public string GetSerializedValue() => ConfigFile.Serialize(BoxedValue);
-
-        /// <summary>Text that does not parse as the setting's type leaves the value as it is.</summary>
-        public void SetSerializedValue(string value)
-        {
-            try { BoxedValue = ConfigFile.Deserialize(value, SettingType); }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException) { }
-        }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -231,8 +224,6 @@ namespace BepInEx.Configuration
     /// <summary>A key with optional modifier keys, written like "F5 + LeftShift" ("None" when empty).</summary>
     public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     {
-        public static readonly KeyboardShortcut Empty = new KeyboardShortcut(KeyCode.None);
-
         readonly KeyCode[] modifiers;
 
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)

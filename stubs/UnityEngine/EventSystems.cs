@@ -1,6 +1,6 @@
 // Stand-in for Unity's UnityEngine.Events (UnityEvent) and UnityEngine.EventSystems (EventSystem, event data,
-// handler interfaces, ExecuteEvents), not Unity itself. There is no input module: the host's pointer calls
-// (Host.Click / Host.Submit) send the events through ExecuteEvents as a mouse or a submit key would.
+// handler interfaces, ExecuteEvents), not Unity itself. There is no input module: the host's pointer call
+// (Host.Click) sends the events through ExecuteEvents as a mouse would.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,9 +29,6 @@ namespace UnityEngine.Events
         }
 
         public void RemoveAllListeners() => calls.Clear();
-
-        /// <summary>Host's part: the game's inspector wiring, which Unity keeps in the scene (a persistent listener).</summary>
-        public void AddPersistentListener(Delegate call) => persistent.Add((call, UnityEventCallState.RuntimeOnly));
 
         internal UnityEventBase Copy()
         {

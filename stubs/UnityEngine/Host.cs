@@ -16,7 +16,6 @@
 //   Host.SetStick(string stick, Vector2 v)  "leftStick" / "rightStick" (or "dpad"); (0,0) lets go
 //   Host.Click(GameObject go)            a left mouse click on go: pointer down (to go or the nearest parent that
 //                                        takes it, selecting it), up, click, as the input module sends them
-//   Host.Submit(GameObject go)           the submit key on go (as on the selected object)
 //   Host.Type(GameObject go, string text) a player clicking into go's TMP_InputField, typing text and ending the edit
 using System;
 using TMPro;
@@ -96,8 +95,6 @@ namespace UnityEngine
             if (ExecuteEvents.GetEventHandler<IPointerClickHandler>(go) == pressed)
                 ExecuteEvents.Execute(pressed, ped, ExecuteEvents.pointerClickHandler);
         }
-
-        public static void Submit(GameObject go) => ExecuteEvents.Execute(go, new BaseEventData(Events), ExecuteEvents.submitHandler);
 
         public static void Type(GameObject go, string text)
         {

@@ -68,7 +68,6 @@ namespace UnityEngine
         // There are no scene loads here; the mark is kept only.
         public static void DontDestroyOnLoad(Object target) { if (!Dead(target)) target.keep = true; }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null, false);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent, false);
         /// <summary>Under the parent the copy keeps the original's local placement, or with instantiateInWorldSpace its world place.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object

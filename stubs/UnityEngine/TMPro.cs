@@ -99,7 +99,6 @@ namespace TMPro
             => TextSize.Of(text, Size, Wraps ? width : 0f, richText) + new Vector2(margin.x + margin.z, margin.y + margin.w);
 
         public float preferredWidth => GetPreferredValues(text, 0f, 0f).x;
-        public float preferredHeight => GetPreferredValues(text, rectTransform.rect.width - margin.x - margin.z, 0f).y;
 
         Vector2 ISizedByContent.PreferredFor(float width) => new Vector2(preferredWidth, GetPreferredValues(text, width - margin.x - margin.z, 0f).y);
     }
@@ -111,7 +110,6 @@ namespace TMPro
         [Serializable]
         public class OptionData
         {
-            public OptionData() { }
             public OptionData(string text) { this.text = text; }
 
             public string text { get; set; }
@@ -125,7 +123,6 @@ namespace TMPro
 
         public TMP_Text captionText { get; set; }
         public TMP_Text itemText { get; set; }
-        public RectTransform template { get; set; }
         public List<OptionData> options { get; set; } = new List<OptionData>();
 
         public int value { get => current; set => Set(value, true); }

@@ -78,8 +78,6 @@ public class Character : MonoBehaviour
 
     public bool IsDead() => m_health <= 0f;
 
-    public bool IsStaggering() => m_staggered;
-
     /// The damage RPC: the hit's damage comes off health; stagger builds up with the hit's
     /// multiplier and past a third of max health staggers; the push moves the character along
     /// the hit's direction.

@@ -53,10 +53,6 @@ public class Game : MonoBehaviour
 
     public static bool IsPaused() => s_paused && instance != null;
 
-    /// Host's part: the player pauses the game (the in-game menu in single player) or goes on.
-    public static void Pause() => s_paused = true;
-    public static void Unpause() => s_paused = false;
-
     /// Host's part: the player logs out: the world, its characters and the HUD go at the end of
     /// the frame, as the game loads its start scene.
     public static void Logout()
@@ -85,18 +81,12 @@ public class InventoryGui
 {
     private static bool s_visible;
     public static bool IsVisible() => s_visible;
-
-    /// Host's part: the player opens or closes the inventory.
-    public static void Show(bool visible) => s_visible = visible;
 }
 
 public class Minimap
 {
     private static bool s_open;
     public static bool IsOpen() => s_open;
-
-    /// Host's part: the player opens or closes the large map.
-    public static void Show(bool open) => s_open = open;
 }
 
 /// The chat box of the HUD.
@@ -113,9 +103,6 @@ public class Chat : MonoBehaviour
     }
 
     public bool HasFocus() => m_focus;
-
-    /// Host's part: the player starts or stops typing in the chat.
-    public void Focus(bool focus) => m_focus = focus;
 }
 
 /// Builds the game's GUI pieces, in the game's font, the way its prefabs are made.

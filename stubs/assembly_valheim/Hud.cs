@@ -40,9 +40,6 @@ public class Hud : MonoBehaviour
 
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionWindow.activeSelf;
 
-    /// Host's part: the player opens or closes the build menu.
-    public static void ShowPieceSelection(bool show) => instance.m_pieceSelectionWindow.SetActive(show);
-
     /// The HUD the game builds when a world loads: loading screen up, chat, key hints.
     internal static Hud Create(Transform gui)
     {

@@ -48,8 +48,6 @@ public class Localization
         foreach (var l in Object.FindObjectsByType<Localize>(FindObjectsSortMode.None)) l.RefreshLocalization();
     }
 
-    public void AddWord(string key, string text) => m_words[key] = text;
-
     /// Each $token becomes its word; one the table lacks shows as [$token].
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string Localize(string text)
@@ -80,7 +78,6 @@ public class Localize : MonoBehaviour
 public class UITooltip : MonoBehaviour
 {
     public string m_text = "";
-    public string m_topic = "";
 }
 
 public enum GamepadGlyphs { Auto, Xbox, PlayStation, Switch }

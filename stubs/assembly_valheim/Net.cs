@@ -41,9 +41,6 @@ public class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
 
-    /// A dedicated server has no local player; this process always has one.
-    public bool IsDedicated() => false;
-
     public bool LocalPlayerIsAdminOrHost() => m_isServer || m_isAdmin;
 
     public List<ZNetPeer> GetPeers() => m_peers;
@@ -85,15 +82,6 @@ public class ZNet : MonoBehaviour
     public static void SetAdmin(bool admin)
     {
         if (instance != null) instance.m_isAdmin = admin;
-    }
-
-    /// Host's part: another player connects to this world.
-    public static ZNetPeer AddPeer(string playerName, string host = "peer.example.net")
-    {
-        if (instance == null) throw new InvalidOperationException("No world is running");
-        var peer = new ZNetPeer { m_uid = s_nextUid++, m_playerName = playerName, m_socketHost = host };
-        instance.m_peers.Add(peer);
-        return peer;
     }
 
     private static ZNet Load(bool server, bool admin, string worldName, string serverName, string serverHost)

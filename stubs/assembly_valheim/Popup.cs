@@ -108,9 +108,6 @@ public class UnifiedPopup : MonoBehaviour
     /// Host's part: the player presses the left-hand (No) button of the popup on top.
     public static void PressLeft() => Press(instance?.buttonLeft);
 
-    /// Host's part: the player presses the middle (OK) button of the popup on top.
-    public static void PressCenter() => Press(instance?.buttonCenter);
-
     private static void Press(Button button)
     {
         if (!IsVisible() || !button.gameObject.activeSelf) throw new InvalidOperationException("No popup shows that button");
