@@ -28,6 +28,7 @@ namespace NorriDor.Tests
             if (Root != null) return;
             Root = Path.Combine(Path.GetTempPath(), "norridor-tests-" + Guid.NewGuid().ToString("N"), "BepInEx");
             Paths.SetRoot(Root);
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(Path.GetDirectoryName(Root), true); } catch (IOException) { } };
             Chainloader.Initialize();
             // A player who turned Clean log on, and a boot that logged before NorriDor loaded.
             File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), "[Log]\nClean log = true\n");
