@@ -13,8 +13,8 @@ namespace NorriDor.Tests
 {
     /// <summary>
     /// Loads the plug-in as BepInEx does, once for the whole run: a BepInEx folder of its own, the
-    /// chainloader's start (with Clean log on), NorriDor's Plugin and a second suite mod whose Awake throws, then the
-    /// game's start and the first frame.
+    /// chainloader's start (with Clean log on), NorriDor's Plugin, a suite mod whose Awake throws
+    /// and one that logs an error, then the game's start and the first frame.
     /// </summary>
     public static class Boot
     {
@@ -37,6 +37,7 @@ namespace NorriDor.Tests
             early.LogWarning("early warning");
             Info = Chainloader.LoadPlugin(typeof(Plugin));
             Chainloader.LoadPlugin(typeof(Broken));
+            Chainloader.LoadPlugin(typeof(Grumpy));
             LogAfterAwake = Read("LogOutput.log");
             Game.Boot();
             Host.Frame();
@@ -48,6 +49,12 @@ namespace NorriDor.Tests
         public class Broken : BaseUnityPlugin
         {
             void Awake() => throw new InvalidOperationException("broken on purpose");
+        }
+
+        [BepInPlugin("welnelix.grumpy", "Grumpy", "0.2.0")]
+        public class Grumpy : BaseUnityPlugin
+        {
+            void Awake() => Logger.LogError("grumpy on purpose");
         }
     }
 }
