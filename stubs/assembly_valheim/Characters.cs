@@ -61,8 +61,6 @@ public class Character : MonoBehaviour
     public Faction m_faction = Faction.ForestMonsters;
     public float m_health = 100f;
     public float m_maxHealth = 100f;
-    private float m_staggerDamage;
-    private bool m_staggered;
 
     protected void Awake() => s_characters.Add(this);
 
@@ -78,8 +76,7 @@ public class Character : MonoBehaviour
 
     public bool IsDead() => m_health <= 0f;
 
-    /// The damage RPC: the hit's damage comes off health; stagger builds up with the hit's
-    /// multiplier and past a third of max health staggers; the push moves the character along
+    /// The damage RPC: the hit's damage comes off health, and the push moves the character along
     /// the hit's direction.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)
@@ -87,19 +84,13 @@ public class Character : MonoBehaviour
         if (hit == null || IsDead()) return;
         float damage = hit.GetTotalDamage();
         m_health = Mathf.Max(0f, m_health - damage);
-        m_staggerDamage += damage * hit.m_staggerMultiplier;
-        if (m_staggerDamage >= m_maxHealth / 3f)
-        {
-            m_staggered = true;
-            m_staggerDamage = 0f;
-        }
         if (hit.m_pushForce > 0f) transform.position = transform.position + hit.m_dir * hit.m_pushForce;
     }
 
     /// Host's part: a blow lands on this character, sent to it as the game's damage RPC.
-    public void Hit(float damage, float pushForce = 0f, float staggerMultiplier = 1f)
+    public void Hit(float damage, float pushForce = 0f)
     {
-        var hit = new HitData { m_pushForce = pushForce, m_staggerMultiplier = staggerMultiplier, m_dir = new Vector3(0f, 0f, 1f) };
+        var hit = new HitData { m_pushForce = pushForce, m_dir = new Vector3(0f, 0f, 1f) };
         hit.m_damage.m_blunt = damage;
         RPC_Damage(0L, hit);
     }

@@ -22,7 +22,6 @@ public static class Version
 public class Game : MonoBehaviour
 {
     public static Game instance;
-    private static bool s_paused;
     internal static Canvas s_gui;
     internal static TMP_FontAsset s_font;
 
@@ -51,7 +50,8 @@ public class Game : MonoBehaviour
         UnifiedPopup.Boot(gui.transform);
     }
 
-    public static bool IsPaused() => s_paused && instance != null;
+    /// Nothing pauses the stand-in's world.
+    public static bool IsPaused() => false;
 
     /// Host's part: the player logs out: the world, its characters and the HUD go at the end of
     /// the frame, as the game loads its start scene.
@@ -61,7 +61,6 @@ public class Game : MonoBehaviour
         if (Hud.instance != null) Destroy(Hud.instance.gameObject);
         if (instance != null) Destroy(instance.gameObject);
         instance = null;
-        s_paused = false;
     }
 }
 
@@ -79,21 +78,20 @@ public class Menu
 
 public class InventoryGui
 {
-    private static bool s_visible;
-    public static bool IsVisible() => s_visible;
+    /// The stand-in has no inventory window to open.
+    public static bool IsVisible() => false;
 }
 
 public class Minimap
 {
-    private static bool s_open;
-    public static bool IsOpen() => s_open;
+    /// The stand-in has no large map to open.
+    public static bool IsOpen() => false;
 }
 
 /// The chat box of the HUD.
 public class Chat : MonoBehaviour
 {
     public static Chat instance;
-    private bool m_focus;
 
     private void Awake() => instance = this;
 
@@ -102,7 +100,8 @@ public class Chat : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    public bool HasFocus() => m_focus;
+    /// Nobody types in the stand-in's chat.
+    public bool HasFocus() => false;
 }
 
 /// Builds the game's GUI pieces, in the game's font, the way its prefabs are made.

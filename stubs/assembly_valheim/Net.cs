@@ -9,9 +9,6 @@ using UnityEngine;
 
 public class ZNetPeer
 {
-    public long m_uid;
-    public string m_playerName;
-    public string m_socketHost;
 }
 
 public class ZNet : MonoBehaviour
@@ -19,11 +16,9 @@ public class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
     }
 
     public static ZNet instance;
-    private static long s_nextUid = 1;
 
     private bool m_isServer;
     private bool m_isAdmin;
@@ -45,13 +40,11 @@ public class ZNet : MonoBehaviour
 
     public List<ZNetPeer> GetPeers() => m_peers;
 
-    /// Everyone in the world: the local player (once spawned) and the other players.
+    /// Everyone in the world the stand-in knows by name: the local player, once spawned.
     public List<PlayerInfo> GetPlayerList()
     {
         var list = new List<PlayerInfo>();
         if (Player.m_localPlayer != null) list.Add(new PlayerInfo { m_name = Player.m_localPlayer.GetPlayerName() });
-        foreach (var p in m_peers)
-            if (!string.IsNullOrEmpty(p.m_playerName)) list.Add(new PlayerInfo { m_name = p.m_playerName, m_host = p.m_socketHost });
         return list;
     }
 
@@ -74,7 +67,7 @@ public class ZNet : MonoBehaviour
         string serverHost = "valheim.example.net:2456")
     {
         var net = Load(false, admin, worldName, serverName, serverHost);
-        net.m_peers.Add(new ZNetPeer { m_uid = s_nextUid++, m_socketHost = serverHost });
+        net.m_peers.Add(new ZNetPeer());
         return net;
     }
 
