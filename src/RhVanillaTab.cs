@@ -49,7 +49,7 @@ namespace NorriDor
         private static readonly FieldInfo fDropdownT = AccessTools.Field(AccessTools
             .TypeByName("Valheim.SettingsGui.GraphicsSettings"), "m_upscalingAlgorithmDropdown");
 
-        // Changes made in the tab, written into the game as soon as they are staged.
+        // Changes made in the tab, held until the settings screen's OK applies them.
         private static readonly Dictionary<RhSettings.Row, object> pending = new();
 
         // The tab's toggle grid, fitted around the toggles it actually holds.
@@ -66,13 +66,12 @@ namespace NorriDor
 
         /// <summary>
         /// A value equal to the live one removes any held change instead of holding it.
-        /// ApplyPending then writes and clears everything, so nothing stays held once this returns.
+        /// The change stays held until OK applies it or Back drops it.
         /// </summary>
         private static void Stage(RhSettings.Row r, object v, object live)
         {
             if (Equals(v, live)) pending.Remove(r);
             else pending[r] = v;
-            ApplyPending();
         }
 
         // Toggles and choices ask first where the row warns that a choice is heavy on the card.

@@ -164,29 +164,41 @@ namespace NorriDor.Tests
                 Assert.Equal("rh_Note", Text(list, "G Note").transform.parent.name);
                 Assert.NotNull(list.Find("rh_Custom/Box/G Box"));
 
-                var toggle = Text(list, "G Sharp").GetComponentInParent<Toggle>().gameObject;
-                Host.Click(toggle);
-                Assert.True(sharp.Value);
-                Text(list, "G Grain").GetComponentInParent<Slider>().value = 1.5f;
-                Assert.Equal(1.5f, grain.Value);
-                Text(list, "G Day").transform.parent.GetComponentInChildren<TMP_Dropdown>().value = 2;
-                Assert.Equal(DayOfWeek.Tuesday, day.Value);
+                // Changes are held until OK; Back drops them.
+                void Change()
+                {
+                    Host.Click(Text(list, "G Sharp").GetComponentInParent<Toggle>().gameObject);
+                    Text(list, "G Grain").GetComponentInParent<Slider>().value = 1.5f;
+                    Text(list, "G Day").transform.parent.GetComponentInChildren<TMP_Dropdown>().value = 2;
+                    Host.Frame(0.3f);
+                    Assert.True(Text(list, "G Sharp").GetComponentInParent<Toggle>().isOn);
+                    Assert.True(!sharp.Value && grain.Value == 1f && day.Value == DayOfWeek.Sunday);
+                }
+                Change();
+                Host.Click(Find("Back").gameObject);
+                Host.Frame();
+                Assert.True(!sharp.Value && grain.Value == 1f && day.Value == DayOfWeek.Sunday);
 
+                Settings.Open();
+                Host.Click(Find("Graphics").gameObject);
+                list = Find("GraphicsPage").Find("List");
+                Change();
+                var toggle = Text(list, "G Sharp").GetComponentInParent<Toggle>().gameObject;
                 live = false;
                 Host.Frame(0.3f);
                 Assert.Equal(0.4f, toggle.GetComponent<CanvasGroup>().alpha);
                 Host.Click(toggle);
-                Assert.True(sharp.Value);
+                Assert.True(toggle.GetComponent<Toggle>().isOn);
 
                 // A game without the upscaling dropdown: the choice becomes a stepped slider.
                 UnityEngine.Object.DestroyImmediate(list.Find("Upscaling/Dropdown").gameObject);
                 Find("GraphicsPage").GetComponent<GraphicsSettings>().Initialize();
                 list.Find("rh_Choice").GetComponent<Slider>().value = 4;
-                Assert.Equal(DayOfWeek.Thursday, day.Value);
 
                 Settings.PressOk();
                 Host.Frame();
-                Assert.True(sharp.Value && grain.Value == 1.5f);
+                Assert.True(sharp.Value && grain.Value == 1.5f && day.Value == DayOfWeek.Thursday);
+                Assert.Contains("Sharp = true", File.ReadAllText(Cfg.ConfigFilePath));
             }
             finally
             {
