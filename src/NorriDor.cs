@@ -187,6 +187,13 @@ namespace NorriDor
             float widest = 0;
             if (cap != null)
             {
+                // Clamp the font too, so long captions fit the button's height; before the
+                // options are measured, so they are measured at the font the caption shows.
+                float rh = ((RectTransform)dd.transform).rect.height;
+                // Capped at 62% of the height, e.g. height 30 gives at most 18.6. The floor of 12
+                // wins below a height of about 19.4. Heights of 4 or less, as before layout, leave
+                // the font alone.
+                if (rh > 4 && cap.fontSize > rh * 0.62f) cap.fontSize = Mathf.Max(12, rh * 0.62f);
                 foreach (var o in dd.options)
                     if (o != null && !string.IsNullOrEmpty(o.text))
                         widest = Mathf.Max(widest, cap.GetPreferredValues(o.text, 10000f, 100f).x);
@@ -201,13 +208,6 @@ namespace NorriDor
                 ct.offsetMin = new Vector2(10, 0);
                 ct.offsetMax = new Vector2(-34, 0);
                 cap.verticalAlignment = VerticalAlignmentOptions.Middle;
-
-                // Clamp the font too, so long captions fit the button's height
-                float rh = ((RectTransform)dd.transform).rect.height;
-                // Capped at 62% of the height, e.g. height 30 gives at most 18.6. The floor of 12
-                // wins below a height of about 19.4. Heights of 4 or less, as before layout, leave
-                // the font alone.
-                if (rh > 4 && cap.fontSize > rh * 0.62f) cap.fontSize = Mathf.Max(12, rh * 0.62f);
             }
 
             var dtf = ((RectTransform)dd.transform);

@@ -36,6 +36,11 @@ namespace NorriDor.Tests
                 Assert.Equal(1900f, Width(1900f, 2000f));
                 Assert.Equal(60f, Width(10f, 60f));
                 Assert.Equal(300f, Width(300f, 100f));
+                // A caption font too big for the height is clamped before the options are measured.
+                ((RectTransform)go.transform).SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 30f);
+                dd.captionText.fontSize = 36f;
+                float once = Width(10f, 2000f);
+                Assert.Equal(once, Width(10f, 2000f));
                 foreach (var t in new[] { dd.captionText, dd.itemText })
                 {
                     Assert.Equal(TextWrappingModes.NoWrap, t.textWrappingMode);
