@@ -66,12 +66,16 @@ internal static class RhSafe
     }
 
     // The stand-in handed back when a field can't be reached: it points at a
-    // storage of its own, so reads give the default and writes go nowhere.
+    // storage of its own, set back to the default each time it is handed out,
+    // so reads give the default and writes go nowhere.
     static ref F Dummy<T, F>(T instance)
-        => ref RhSafe.Holder<F>.Value;
+        => ref DummyStatic<F>();
 
     static ref F DummyStatic<F>()
-        => ref Holder<F>.Value;
+    {
+        Holder<F>.Value = default;
+        return ref Holder<F>.Value;
+    }
 
     /// The storage the stand-in references point at.
     static class Holder<F>

@@ -199,6 +199,8 @@ namespace NorriDor.Tests
                     try { throw new InvalidOperationException("loc " + i); }
                     catch (Exception e) { RhSafe.Swallowed(e); lc = Line(); }
                 }
+                // A write through one stand-in is read back by neither it nor another.
+                field(new Target()) = 99;
                 Assert.Equal(0, field(new Target()));
                 Assert.Equal(0, shared());
                 Assert.Null(method);
