@@ -493,7 +493,8 @@ namespace NorriDor
                 else
                 {
                     // Same as Valheim: a detected PlayStation or Switch controller sets
-                    // the pictures only while Valheim's setting is Auto or Xbox.
+                    // the pictures only while Valheim's setting is Auto or Xbox. Any other
+                    // controller hands the player's own setting back, as ApplyKind does.
                     var auto = Device() switch
                     {
                         Kind.Switch => GamepadGlyphs.Switch,
@@ -506,6 +507,7 @@ namespace NorriDor
                         if (!valheimWas.HasValue) valheimWas = ZInput.CurrentGlyph;
                         ZInput.CurrentGlyph = auto.Value;
                     }
+                    else if (!auto.HasValue && valheimWas.HasValue) { ZInput.CurrentGlyph = valheimWas.Value; valheimWas = null; }
                 }
             }
             catch (Exception e) { RhSafe.Swallowed(e); }

@@ -203,6 +203,17 @@ namespace NorriDor.Tests
                 Assert.Equal(GamepadGlyphs.PlayStation, ZInput.CurrentGlyph);
                 Assert.Equal("B", RhPad.Name(RhPad.Button.A));
                 Assert.Equal(2, changed);
+
+                // Same as Valheim on Auto: a Sony pad sets PlayStation pictures; an Xbox pad after it hands Auto back.
+                ZInput.CurrentGlyph = GamepadGlyphs.Auto;
+                foreach (var (product, maker) in new[] { ("Xbox Controller", "Microsoft"), ("Wireless Controller", "Sony Interactive Entertainment"), ("Xbox Controller", "Microsoft") })
+                {
+                    Host.ConnectGamepad(product, maker);
+                    Host.Frame(1.1f);
+                }
+                Assert.Equal(GamepadGlyphs.Auto, ZInput.CurrentGlyph);
+                Assert.Equal("A", RhPad.Name(RhPad.Button.A));
+                Assert.Equal(5, changed);
             }
             finally
             {
