@@ -15,8 +15,10 @@ namespace NorriDor
         /// <summary>This run's personal strings with their placeholders, longest first.</summary>
         static volatile (Regex re, string tag)[] names = Array.Empty<(Regex, string)>();
 
-        static readonly Regex SteamId = new Regex(@"\b7656119\d{10}\b", RegexOptions.Compiled);
-        static readonly Regex Ip = new Regex(@"(?<![\d.])(?:(?:25[0-5]|2[0-4]\d|1?\d?\d)\.){3}(?:25[0-5]|2[0-4]\d|1?\d?\d)(?![\d.]*\d)", RegexOptions.Compiled);
+        /// <summary>Wherever it stands ("Steam_7656119..."), as long as no other digit touches it.</summary>
+        static readonly Regex SteamId = new Regex(@"(?<!\d)7656119\d{10}(?!\d)", RegexOptions.Compiled);
+        /// <summary>Not the BepInEx version that mods.txt names, which has four parts too.</summary>
+        static readonly Regex Ip = new Regex(@"(?<!BepInEx )(?<![\d.])(?:(?:25[0-5]|2[0-4]\d|1?\d?\d)\.){3}(?:25[0-5]|2[0-4]\d|1?\d?\d)(?![\d.]*\d)", RegexOptions.Compiled);
         /// <summary>A config line whose key names a password, token or key: "Server password = abc".</summary>
         static readonly Regex Secret = new Regex(@"^([ \t]*[^#\[\r\n=]*(?:password|token|\bkey\b)[^#\[\r\n=]*=[ \t]*)\S[^\r\n]*", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.Multiline);
 
@@ -34,6 +36,7 @@ namespace NorriDor
             Take(() => ZNet.instance?.GetWorldName(), "<world>");
             Take(() => ZNet.instance?.GetServerName(), "<server>");
             Take(() => ZNet.instance?.GetServerHost(), "<server>");
+            Take(() => Regex.Replace(ZNet.instance?.GetServerHost() ?? "", @":\d+$", ""), "<server>");
             // Longest first, so a name that holds a shorter one is replaced whole. Only whole
             // words match, so a user called "root" leaves "RootPath" alone.
             names = found.OrderByDescending(f => f.text.Length)

@@ -202,6 +202,9 @@ namespace NorriDor.Tests
         [InlineData("Ashen Hall at ash.example.net:2456", "<server> at <server>")]
         [InlineData("from 203.0.113.7:2456, not 1.2.3.4.5 or 300.1.1.1", "from <ip>:2456, not 1.2.3.4.5 or 300.1.1.1")]
         [InlineData("76561198012345678 765611980123456789", "<steamid> 765611980123456789")]
+        [InlineData("via 203.0.113.45:2456 as Steam_76561198765432109", "via <ip>:2456 as Steam_<steamid>")]
+        [InlineData("2 mods (BepInEx 5.4.23.2)", "2 mods (BepInEx 5.4.23.2)")]
+        [InlineData("joined ash.example.net", "joined <server>")]
         [InlineData("Server password = abc\nAPI key=k1\nAuth token = t\nKeyboard = F5\n# password = x\nPassword =",
             "Server password = <hidden>\nAPI key=<hidden>\nAuth token = <hidden>\nKeyboard = F5\n# password = x\nPassword =")]
         [InlineData(null, null)]
