@@ -113,7 +113,7 @@ namespace NorriDor
                 string pattern = "^" + Regex.Replace(Regex.Escape(kv.Key), @"\\\{(\d+)\}", m => "(?<a" + m.Groups[1].Value + ">.*?)") + "$";
                 try
                 {
-                    templates.Add((new Regex(pattern, RegexOptions.Singleline | RegexOptions.CultureInvariant), kv.Value));
+                    templates.Add((new Regex(pattern, RegexOptions.CultureInvariant), kv.Value));
                 }
                 catch (Exception e)
                 {

@@ -86,6 +86,8 @@ namespace NorriDor.Tests
         [InlineData(Templates, "3 left", "3 übrig {2}")]
         [InlineData(Templates, "Step 7", "Step 7")]
         [InlineData(Templates, "Cost (x5)?", "Kosten (x5)?")]
+        // A template matches within one line, so each line of a multi-line text is translated.
+        [InlineData(Templates, "Bow\n3 runes", "Bogen\n3 Runen")]
         public void FileLinesAreScannedAndTemplatesMatchedAsWritten(string json, string en, string expected)
         {
             Boot.Up();
