@@ -165,25 +165,27 @@ namespace NorriDor.Tests
                 Assert.NotNull(list.Find("rh_Custom/Box/G Box"));
 
                 // Changes are held until OK; Back drops them.
-                void Change()
+                bool Untouched() => !sharp.Value && grain.Value == 1f && day.Value == DayOfWeek.Sunday;
+                GameObject Change()
                 {
-                    Host.Click(Text(list, "G Sharp").GetComponentInParent<Toggle>().gameObject);
+                    var tg = Text(list, "G Sharp").GetComponentInParent<Toggle>();
+                    Host.Click(tg.gameObject);
                     Text(list, "G Grain").GetComponentInParent<Slider>().value = 1.5f;
                     Text(list, "G Day").transform.parent.GetComponentInChildren<TMP_Dropdown>().value = 2;
                     Host.Frame(0.3f);
-                    Assert.True(Text(list, "G Sharp").GetComponentInParent<Toggle>().isOn);
-                    Assert.True(!sharp.Value && grain.Value == 1f && day.Value == DayOfWeek.Sunday);
+                    Assert.True(tg.isOn);
+                    Assert.True(Untouched());
+                    return tg.gameObject;
                 }
                 Change();
                 Host.Click(Find("Back").gameObject);
                 Host.Frame();
-                Assert.True(!sharp.Value && grain.Value == 1f && day.Value == DayOfWeek.Sunday);
+                Assert.True(Untouched());
 
                 Settings.Open();
                 Host.Click(Find("Graphics").gameObject);
                 list = Find("GraphicsPage").Find("List");
-                Change();
-                var toggle = Text(list, "G Sharp").GetComponentInParent<Toggle>().gameObject;
+                var toggle = Change();
                 live = false;
                 Host.Frame(0.3f);
                 Assert.Equal(0.4f, toggle.GetComponent<CanvasGroup>().alpha);
