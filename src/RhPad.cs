@@ -493,7 +493,8 @@ namespace NorriDor
                 else
                 {
                     // Same as Valheim: a detected PlayStation or Switch controller sets
-                    // the pictures only while Valheim's setting is Auto or Xbox. Any other
+                    // the pictures only while the player's own setting (valheimWas, once held)
+                    // is Auto or Xbox. Any other
                     // controller hands the player's own setting back, as ApplyKind does.
                     var auto = Device() switch
                     {
@@ -502,7 +503,7 @@ namespace NorriDor
                         _ => (GamepadGlyphs?)null,
                     };
                     if (auto.HasValue && ZInput.CurrentGlyph != auto.Value
-                        && (ZInput.CurrentGlyph == GamepadGlyphs.Auto || ZInput.CurrentGlyph == GamepadGlyphs.Xbox))
+                        && (valheimWas ?? ZInput.CurrentGlyph) is GamepadGlyphs.Auto or GamepadGlyphs.Xbox)
                     {
                         if (!valheimWas.HasValue) valheimWas = ZInput.CurrentGlyph;
                         ZInput.CurrentGlyph = auto.Value;

@@ -204,16 +204,21 @@ namespace NorriDor.Tests
                 Assert.Equal("B", RhPad.Name(RhPad.Button.A));
                 Assert.Equal(2, changed);
 
-                // Same as Valheim on Auto: a Sony pad sets PlayStation pictures; an Xbox pad after it hands Auto back.
+                // Same as Valheim on Auto: a Sony pad sets PlayStation pictures, a Switch pad after it
+                // Switch pictures; an Xbox pad after them hands Auto back.
                 ZInput.CurrentGlyph = GamepadGlyphs.Auto;
-                foreach (var (product, maker) in new[] { ("Xbox Controller", "Microsoft"), ("Wireless Controller", "Sony Interactive Entertainment"), ("Xbox Controller", "Microsoft") })
+                foreach (var (product, maker) in new[] { ("Xbox Controller", "Microsoft"), ("Wireless Controller", "Sony Interactive Entertainment"), ("Pro Controller", "Nintendo") })
                 {
                     Host.ConnectGamepad(product, maker);
                     Host.Frame(1.1f);
                 }
+                Assert.Equal(GamepadGlyphs.Switch, ZInput.CurrentGlyph);
+                Assert.Equal("B", RhPad.Name(RhPad.Button.A));
+                Host.ConnectGamepad("Xbox Controller", "Microsoft");
+                Host.Frame(1.1f);
                 Assert.Equal(GamepadGlyphs.Auto, ZInput.CurrentGlyph);
                 Assert.Equal("A", RhPad.Name(RhPad.Button.A));
-                Assert.Equal(5, changed);
+                Assert.Equal(6, changed);
             }
             finally
             {
