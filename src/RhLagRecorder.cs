@@ -650,6 +650,9 @@ namespace NorriDor
 
         void Frame()
         {
+            // Nothing timed is running when this first Update of the frame runs. A method that threw
+            // never ran its postfix, so the depth it left is dropped here.
+            depth = 0;
             float dt = Time.unscaledDeltaTime;
             float ms = dt * 1000f;
             // Past 200,000 frames, frame times are no longer stored, but stutters are still

@@ -47,7 +47,8 @@ public static class RhSettings
     public static IReadOnlyList<Page> AllPages => pages;
 
     /// False when pages meant for a vanilla tab have to show on the BRAVILOR tab instead.
-    public static bool VanillaTabsUsable { get; internal set; } = true;
+    /// Setting it bumps Version, as it changes which pages show.
+    public static bool VanillaTabsUsable { get; internal set { field = value; Version++; } } = true;
 
     public static int Version { get; private set; }
 

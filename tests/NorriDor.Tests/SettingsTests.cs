@@ -213,11 +213,12 @@ namespace NorriDor.Tests
         public void GraphicsPagesShowOnTheBravilorTabWhileTheGameTabIsUnusable()
         {
             Boot.Up();
-            // As Patch leaves it when this game's Graphics tab lacks the fields it reads.
-            RhSettings.VanillaTabsUsable = false;
             RhSettings.AddPage("settings_nogfx", "Settings NoGfx", "Mods").ShowInVanillaTab("Graphics").Info("N Info");
             try
             {
+                Assert.Empty(RhSettings.Pages.Where(p => p.Id == "settings_nogfx"));  // the list is cached first
+                // As Patch leaves it when this game's Graphics tab lacks the fields it reads.
+                RhSettings.VanillaTabsUsable = false;
                 Assert.NotNull(Text(OpenPage("Settings NoGfx"), "N Info"));
             }
             finally

@@ -136,6 +136,9 @@ namespace NorriDor.Tests
 
         static int slowMs;
 
+        // A mod's Update that throws each frame, so its postfix never runs.
+        class Thrower : MonoBehaviour { void Update() => throw new InvalidOperationException("thrown on purpose"); }
+
         // The stutter rule (over 25 ms and over 2.2 x the running median, once 30 frames are in) and the
         // first cause that holds: a busy mod, garbage collection, an area loading, many objects, else the game.
         [Fact]
@@ -150,8 +153,10 @@ namespace NorriDor.Tests
             {
                 RhSupport.ToggleLag();
                 Until(Recording);
+                var thrower = new GameObject("Thrower").AddComponent<Thrower>();
                 Host.Frame(0.5f);                  // within the first 30 frames: not judged
-                Host.Frames(60);
+                Host.Frames(130);                  // past the 127 levels a throwing method could leave behind
+                UnityEngine.Object.Destroy(thrower.gameObject);
                 GC.Collect();
                 Host.Frame(0.5f);                  // gc
                 Assert.True(GC.TryStartNoGCRegion(1 << 26));
