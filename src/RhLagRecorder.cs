@@ -134,6 +134,8 @@ namespace NorriDor
             if (me != null && Active) me.Finish("you pressed Stop");
         }
 
+        bool searching;     // the background search has not handed back yet
+
         void Begin()
         {
             phase = Phase.Finding;
@@ -151,6 +153,7 @@ namespace NorriDor
             var plugins = Chainloader.PluginInfos.Values.Where(p => p.Instance != null).ToList();
             // Find runs on a pool thread. It adds to mods under a lock while the main thread's
             // Update returns early during Finding.
+            searching = true;
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 List<KeyValuePair<System.Reflection.MethodBase, Timed>> found;
@@ -158,6 +161,7 @@ namespace NorriDor
                 catch (Exception ex) { Plugin.Log.LogWarning("Record lag: couldn't list the mods' methods: " + ex.Message); found = new(); }
                 RhSupport.Runner.Post(() =>
                 {
+                    searching = false;
                     // A stale result is dropped. That happens if this recorder was stopped, or
                     // replaced by a new one, before the background search finished.
                     if (me != this || phase != Phase.Finding) return;
@@ -869,7 +873,8 @@ namespace NorriDor
             }
             int left = patched.Count - patchAt;
             badge.Show(left > 0 ? $"Recording lag: finishing up {100 - left * 100 / Math.Max(1, patched.Count)}%" : "");
-            if (left > 0) return;
+            // A search still running keeps this recorder, so a new one can't start a second search on the same lists.
+            if (left > 0 || searching) return;
 
             try { harmony.UnpatchSelf(); } catch (Exception e) { RhSafe.Swallowed(e); }
             timed.Clear();

@@ -511,6 +511,9 @@ namespace NorriDor
                 {
                     Destroy(root);
                 }
+                // Destroying the root leaves the textures and sprites made for it, so the last ones go here.
+                foreach (var m in made) { Destroy(m.texture); Destroy(m); }
+                made.Clear();
 
                 builtFor = look;
                 shown = -1f;
@@ -701,8 +704,12 @@ namespace NorriDor
                 tex.SetPixels32(px);
                 // Marking the texture no longer readable drops its CPU-side copy.
                 tex.Apply(false, true);
-                return Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), 100f);
+                var sprite = Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), 100f);
+                made.Add(sprite);
+                return sprite;
             }
+
+            private static readonly List<Sprite> made = new List<Sprite>();
 
             private static float Inside(float x, float y, float w, float h, float r)
             {

@@ -280,7 +280,12 @@ namespace NorriDor {
             try { File.WriteAllText(path, CleanText(kept)); } catch (Exception e) { RhSafe.Swallowed(e, "NorriDor\\RhLogFilter.cs", 63, "Install"); }
           }
           disk = new DiskLogListener("LogOutput.log", level, true, true);             // appends to the cleaned copy
-        } else BepInEx.Logging.Logger.Listeners.Remove(disk);        // off: the same listener goes back in behind the filter
+        } else {
+          BepInEx.Logging.Logger.Listeners.Remove(disk);             // off: the same listener goes back in behind the filter
+          // The boot lines so far are copied too, so the full log lacks none of them.
+          try { disk.LogWriter?.Flush(); if ((kept = RhSupport.ReadShared(path, long.MaxValue)) != null) File.WriteAllText(full, kept); }
+          catch (Exception e) { RhSafe.Swallowed(e); }
+        }
         Filtered f = new Filtered(disk);
         BepInEx.Logging.Logger.Listeners.Add(f);
         DiskLogListener fullLog = new DiskLogListener("LogOutput_full.log", level, kept != null, true);  // appends to the copied boot when there was one

@@ -1104,7 +1104,7 @@ namespace NorriDor
                 if (s.Back != null) parts.Add(Key("JoyButtonB", Name(Button.B)) + " Back");
                 if (s.Tab != null) parts.Add(Key("JoyLBumper", Name(Button.LB)) + " " + Key("JoyRBumper", Name(Button.RB)) + " " + (string.IsNullOrEmpty(s.TabName) ? "Tabs" : s.TabName));
                 if (RhPad.SubTabsOf(s, out _, out var stName)) parts.Add(Key("JoyLTrigger", Name(Button.LT)) + " " + Key("JoyRTrigger", Name(Button.RT)) + " " + (string.IsNullOrEmpty(stName) ? "Sections" : stName));
-                foreach (var act in RhPad.ActsOf(s)) parts.Add((pictures ? SayIcons("{" + act.B + "}") : Say("{" + act.B + "}")) + " " + act.Label);
+                foreach (var act in RhPad.ActsOf(s)) parts.Add((pictures ? Icon(act.B) : Name(act.B)) + " " + act.Label);
                 if (!string.IsNullOrEmpty(s.Extra)) parts.Add(pictures ? SayIcons(s.Extra) : Say(s.Extra));
                 parts.Add(Key("JoyRStick", "Right stick") + " Scroll");
                 return string.Join("     ", parts);

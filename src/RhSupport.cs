@@ -331,6 +331,9 @@ namespace NorriDor
 
       internal void Hide()
       {
+        // The pill's texture and sprite were made for this badge, and destroying the root leaves them.
+        var made = root != null ? root.GetComponentInChildren<Image>(true)?.sprite : null;
+        if (made != null) { UnityEngine.Object.Destroy(made.texture); UnityEngine.Object.Destroy(made); }
         if (root != null) UnityEngine.Object.Destroy(root);
         // Destroy only takes effect at the end of the frame. Clearing the fields now makes the
         // next Show build a fresh badge.
