@@ -216,7 +216,7 @@ namespace NorriDor.Tests
             RhSettings.AddPage("settings_nogfx", "Settings NoGfx", "Mods").ShowInVanillaTab("Graphics").Info("N Info");
             try
             {
-                Assert.Empty(RhSettings.Pages.Where(p => p.Id == "settings_nogfx"));  // the list is cached first
+                Assert.DoesNotContain(RhSettings.Pages, p => p.Id == "settings_nogfx");  // the list is cached first
                 // As Patch leaves it when this game's Graphics tab lacks the fields it reads.
                 RhSettings.VanillaTabsUsable = false;
                 Assert.NotNull(Text(OpenPage("Settings NoGfx"), "N Info"));
