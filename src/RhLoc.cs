@@ -119,7 +119,7 @@ namespace NorriDor
                 {
                     // A pattern that won't compile is left out. Its key still works as an exact
                     // match.
-                    RhSafe.Swallowed(e, "NorriDor\\RhLoc.cs", 66, "Load");
+                    RhSafe.Swallowed(e);
                 }
             }
 

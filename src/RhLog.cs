@@ -270,14 +270,14 @@ namespace NorriDor {
         string kept = null;
         if (On) {
           // Flushed before the file is read, so buffered boot lines are in both copies.
-          try { disk.LogWriter?.Flush(); } catch (Exception e) { RhSafe.Swallowed(e, "NorriDor\\RhLogFilter.cs", 56, "Install"); }
+          try { disk.LogWriter?.Flush(); } catch (Exception e) { RhSafe.Swallowed(e); }
           BepInEx.Logging.Logger.Listeners.Remove(disk);
-          try { disk.Dispose(); } catch (Exception e) { RhSafe.Swallowed(e, "NorriDor\\RhLogFilter.cs", 58, "Install"); }  // releases the file, leaving it on disk
+          try { disk.Dispose(); } catch (Exception e) { RhSafe.Swallowed(e); }  // releases the file, leaving it on disk
           try { kept = File.ReadAllText(path); } catch { }  // absent on a fresh install
           if (kept != null) {
             // The full copy is written before the cleaned text overwrites LogOutput.log.
-            try { File.WriteAllText(full, kept); } catch (Exception e) { RhSafe.Swallowed(e, "NorriDor\\RhLogFilter.cs", 62, "Install"); }
-            try { File.WriteAllText(path, CleanText(kept)); } catch (Exception e) { RhSafe.Swallowed(e, "NorriDor\\RhLogFilter.cs", 63, "Install"); }
+            try { File.WriteAllText(full, kept); } catch (Exception e) { RhSafe.Swallowed(e); }
+            try { File.WriteAllText(path, CleanText(kept)); } catch (Exception e) { RhSafe.Swallowed(e); }
           }
           disk = new DiskLogListener("LogOutput.log", level, true, true);             // appends to the cleaned copy
         } else {
