@@ -107,9 +107,9 @@ namespace NorriDor
         /// Looked up once. If the game renames a field, it stays null and the buttons simply keep
         /// their usual captions.
         /// </summary>
-        static readonly System.Reflection.FieldInfo fInst = AccessTools.Field(typeof(UnifiedPopup), "instance");
-        static readonly System.Reflection.FieldInfo fLeft = AccessTools.Field(typeof(UnifiedPopup), "buttonLeftText");
-        static readonly System.Reflection.FieldInfo fRight = AccessTools.Field(typeof(UnifiedPopup), "buttonRightText");
+        static readonly FieldInfo fInst = AccessTools.Field(typeof(UnifiedPopup), "instance");
+        static readonly FieldInfo fLeft = AccessTools.Field(typeof(UnifiedPopup), "buttonLeftText");
+        static readonly FieldInfo fRight = AccessTools.Field(typeof(UnifiedPopup), "buttonRightText");
 
         /// <summary>
         /// Ask; `confirm` runs on Yes, `cancel` (optional) on No, or right
@@ -135,9 +135,9 @@ namespace NorriDor
             if (inst != null)
             {
                 // The right-hand button is the Yes button, so it gets "Confirm".
-                var yes = fRight?.GetValue(inst) as TMPro.TMP_Text;
+                var yes = fRight?.GetValue(inst) as TMP_Text;
                 if (yes != null) yes.text = "Confirm";
-                var no = fLeft?.GetValue(inst) as TMPro.TMP_Text;
+                var no = fLeft?.GetValue(inst) as TMP_Text;
                 if (no != null) no.text = "Cancel";
             }
         }
@@ -210,7 +210,7 @@ namespace NorriDor
                 cap.verticalAlignment = VerticalAlignmentOptions.Middle;
             }
 
-            var dtf = ((RectTransform)dd.transform);
+            var dtf = (RectTransform)dd.transform;
             // Example: widest 120 gives ceil(120+10+34+8) = 172, then clamped. If max is below
             // min, the result is min.
             float w = Mathf.Clamp(Mathf.Ceil(widest + LeftPad + ArrowRoom + Spare), min, Mathf.Max(min, max));

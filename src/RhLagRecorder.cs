@@ -60,12 +60,12 @@ namespace NorriDor
             public long Calls;
             public long Bytes;
         }
-        static readonly Dictionary<System.Reflection.MethodBase, Timed> timed = new();
+        static readonly Dictionary<MethodBase, Timed> timed = new();
         static readonly List<Mod> mods = new();
 
         // ---- Patching, in slices ----
-        readonly List<System.Reflection.MethodBase> patched = new();
-        List<KeyValuePair<System.Reflection.MethodBase, Timed>> toPatch;
+        readonly List<MethodBase> patched = new();
+        List<KeyValuePair<MethodBase, Timed>> toPatch;
         int patchAt, patchedOk, patchedBad, skippedCap;
         Harmony harmony;
         const string HarmonyId = "welnelix.norridor.lagrecorder";
@@ -156,7 +156,7 @@ namespace NorriDor
             searching = true;
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                List<KeyValuePair<System.Reflection.MethodBase, Timed>> found;
+                List<KeyValuePair<MethodBase, Timed>> found;
                 try { found = Find(plugins); }
                 catch (Exception ex) { Plugin.Log.LogWarning("Record lag: couldn't list the mods' methods: " + ex.Message); found = new(); }
                 RhSupport.Runner.Post(() =>
@@ -608,8 +608,8 @@ namespace NorriDor
             recs = list.ToArray();
             // gc0 starts at the current count, so the first frame only sees collections made after
             // recording began.
-            gcStart = gc0 = System.GC.CollectionCount(0);
-            heapPeak = heapStart = System.GC.GetTotalMemory(false);
+            gcStart = gc0 = GC.CollectionCount(0);
+            heapPeak = heapStart = GC.GetTotalMemory(false);
             unityPeak = unityStart = Profiler.GetTotalAllocatedMemoryLong();
             startTime = Time.realtimeSinceStartup;
             // The -9 forces the badge to update on the first recording frame.
@@ -664,13 +664,13 @@ namespace NorriDor
             if (nFrames < frames.Length) frames[nFrames++] = ms;
 
             // Garbage collections since the last frame.
-            int gc = System.GC.CollectionCount(0);
+            int gc = GC.CollectionCount(0);
             int gcs = gc - gc0; gc0 = gc;
 
             // Memory: the script side shrinks at each garbage collection, the engine side
             // only at scene changes - they're two different kinds of leak.
             {
-                long h = System.GC.GetTotalMemory(false);
+                long h = GC.GetTotalMemory(false);
                 if (h > heapPeak) heapPeak = h;
                 // The engine total is sampled only when nFrames is a multiple of 64.
                 if ((nFrames & 63) == 0)     // queries the engine - no need every single frame
@@ -707,8 +707,8 @@ namespace NorriDor
             if (++sinceMedian >= 30 && ringN >= 30)
             {
                 sinceMedian = 0;
-                System.Array.Copy(ring, sorted, ringN);
-                System.Array.Sort(sorted, 0, ringN);
+                Array.Copy(ring, sorted, ringN);
+                Array.Sort(sorted, 0, ringN);
                 median = sorted[ringN / 2];
             }
 
@@ -773,7 +773,7 @@ namespace NorriDor
             childMem[depth] = 0;
             // Depth holds the value after the increment, so the matching Fin can put depth back to
             // the caller's level.
-            __state = new St { T = Stopwatch.GetTimestamp(), Mem = System.GC.GetTotalMemory(false), Depth = ++depth };
+            __state = new St { T = Stopwatch.GetTimestamp(), Mem = GC.GetTotalMemory(false), Depth = ++depth };
         }
 
         /// <summary>
@@ -785,7 +785,7 @@ namespace NorriDor
         {
             if (__state.T == 0) return;
             long dt = Stopwatch.GetTimestamp() - __state.T;
-            long mem = System.GC.GetTotalMemory(false) - __state.Mem;
+            long mem = GC.GetTotalMemory(false) - __state.Mem;
             // A garbage collection inside the call can make the heap smaller than at the start. A
             // negative difference counts as zero bytes.
             if (mem < 0) mem = 0;
@@ -823,7 +823,7 @@ namespace NorriDor
             if (phase == Phase.Unpatching) return;
             bool wasRecording = phase == Phase.Recording;
             on = false;
-            this.reason = why;
+            reason = why;
             CloseNow();
             float seconds = Time.realtimeSinceStartup - startTime;
             foreach (var (_, r) in recs) r.Dispose();
@@ -921,7 +921,7 @@ namespace NorriDor
             // The length is treated as at least one second, so per-minute rates never divide by
             // zero.
             double minutes = Math.Max(1.0 / 60, seconds / 60);
-            int gcs = System.GC.CollectionCount(0) - gcStart;
+            int gcs = GC.CollectionCount(0) - gcStart;
 
             var r = new StringBuilder();
             r.AppendLine("BRAVILOR LAG REPORT");
@@ -975,7 +975,7 @@ namespace NorriDor
                 r.AppendLine($"- {t.Mod.Label}: {t.What}: {t.Ms / n:0.000} ms, {t.Calls / (double)n:0.#} calls, worst {t.Worst:0.0} ms");
             r.AppendLine();
 
-            long heap = System.GC.GetTotalMemory(false);
+            long heap = GC.GetTotalMemory(false);
             long unity = Profiler.GetTotalAllocatedMemoryLong();
             r.AppendLine("MEMORY");
             // Shifting right by 20 turns bytes into whole MB.
@@ -1050,7 +1050,7 @@ namespace NorriDor
             try
             {
                 // Without that plugin the line is left out of the report.
-                if (!BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("welnelix.bravilorperformance", out var rp) || rp.Instance == null) return null;
+                if (!Chainloader.PluginInfos.TryGetValue("welnelix.bravilorperformance", out var rp) || rp.Instance == null) return null;
                 // The upscaling, render and graphics settings, as they were at recording time.
                 var keep = new[] { "Upscaler", "Adaptive resolution", "Graphics", "Rendering", "Shadows" };
                 var all = rp.Instance.Config.Keys.Where(k => Array.Exists(keep, s => s == k.Section));

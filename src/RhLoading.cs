@@ -453,8 +453,8 @@ namespace NorriDor
                     return;
                 }
 
-                // Without the theme, look value 0 is used.
-                var look = (RhTheme.Look)(RhTheme.Present ? (int)RhTheme.Current : 0);
+                // Without the theme, the Bravilor look is used.
+                var look = RhTheme.Present ? RhTheme.Current : RhTheme.Look.Bravilor;
 
                 if (root == null || builtFor != look || fill == null)
                 {
@@ -558,7 +558,7 @@ namespace NorriDor
                 if (look == RhTheme.Look.EldenRing)
                 {
                     // With gem and percent null, LateUpdate skips them in this look.
-                    this.gem = null;
+                    gem = null;
 
                     percent = null;
 
@@ -576,11 +576,11 @@ namespace NorriDor
                     return;
                 }
 
-                this.gem = Rect("Gem", root.transform, centred, centred, new Vector2(-5, 37), new Vector2(5, 47)).gameObject.AddComponent<Image>();
+                gem = Rect("Gem", root.transform, centred, centred, new Vector2(-5, 37), new Vector2(5, 47)).gameObject.AddComponent<Image>();
                 // A 10-unit square turned 45° becomes a diamond.
-                this.gem.transform.localRotation = Quaternion.Euler(0, 0, 45);
-                this.gem.color = gold;
-                this.gem.raycastTarget = false;
+                gem.transform.localRotation = Quaternion.Euler(0, 0, 45);
+                gem.color = gold;
+                gem.raycastTarget = false;
 
                 label = Label(root.transform, centred, new Vector2(-500, -40), new Vector2(500, 0), RhTheme.HeadingFont, 26f, gold, TextAlignmentOptions.Center);
                 label.characterSpacing = 8f;

@@ -103,7 +103,7 @@ namespace NorriDor {
       try {
         foreach (Line l in lines) {
           // The colour is set before every segment, because each segment carries its own.
-          foreach (var s in l) { string t = s.text; Colour(s.col); cw.Write(t); }
+          foreach (var s in l) { Colour(s.col); cw.Write(s.text); }
           cw.Write(Environment.NewLine);
         }
         cw.Flush();
@@ -152,7 +152,7 @@ namespace NorriDor {
         .ToList();
       // Example: a longest name of 30 characters gives a 32-column name field. The field is never
       // narrower than 26, even with no mods.
-      int width = Math.Max(26, (mine.Select(p => p.Metadata.Name.Length).DefaultIfEmpty(0).Max()) + 2);
+      int width = Math.Max(26, mine.Select(p => p.Metadata.Name.Length).DefaultIfEmpty(0).Max() + 2);
       int failed = 0;
       List<Line> lines = new List<Line> {
         Blank(),

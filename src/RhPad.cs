@@ -92,7 +92,7 @@ namespace NorriDor
         ///  took over, handed back when "Same as Valheim" is chosen again.</summary>
         static GamepadGlyphs? valheimWas;
         /// <summary>The controller last written to the log.</summary>
-        static UnityEngine.InputSystem.Gamepad loggedPad;
+        static Gamepad loggedPad;
         static TMP_SpriteAsset iconSet;
         static string iconSetName;
 
@@ -449,7 +449,7 @@ namespace NorriDor
         {
             try
             {
-                var g = UnityEngine.InputSystem.Gamepad.current;
+                var g = Gamepad.current;
                 if (g == null) return Kind.Xbox;
                 var name = g.GetType().Name;
                 var product = g.description.product + " " + g.description.manufacturer + " " + g.displayName;

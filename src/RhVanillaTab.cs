@@ -474,9 +474,8 @@ namespace NorriDor
                 {
                     try { StageI(row, Mathf.RoundToInt(v)); show(); } catch (Exception e) { RhSafe.Swallowed(e); }
                 });
-                var showC = show;
                 // Whole-number comparison avoids resetting the slider over rounding.
-                Syncs[c] = () => { int n = CurI(row); if (Mathf.RoundToInt(s.value) != n) { s.SetValueWithoutNotify(n); showC(); } };
+                Syncs[c] = () => { int n = CurI(row); if (Mathf.RoundToInt(s.value) != n) { s.SetValueWithoutNotify(n); show(); } };
             }
             else
             {
@@ -496,9 +495,8 @@ namespace NorriDor
                 {
                     try { Stage(row, v, row.GetF()); show(); } catch (Exception e) { RhSafe.Swallowed(e); }
                 });
-                var showF = show;
                 // Approximately keeps float noise from resetting the handle on each pass.
-                Syncs[c] = () => { float v = CurF(row); if (!Mathf.Approximately(s.value, v)) { s.SetValueWithoutNotify(v); showF(); } };
+                Syncs[c] = () => { float v = CurF(row); if (!Mathf.Approximately(s.value, v)) { s.SetValueWithoutNotify(v); show(); } };
             }
 
             show();
