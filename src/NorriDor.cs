@@ -168,8 +168,7 @@ namespace NorriDor
         /// <summary>Room kept for the arrow button</summary>
         const float ArrowRoom = 34f;
         /// <summary>
-        /// LeftPad and ArrowRoom repeat the literal offsets 10 and 34 set on the caption below;
-        /// change them together.
+        /// Room kept left of the caption.
         /// </summary>
         const float LeftPad = 10f;
         const float Spare = 8f;
@@ -205,8 +204,8 @@ namespace NorriDor
                 var ct = cap.rectTransform;
                 ct.anchorMin = new Vector2(0, 0);
                 ct.anchorMax = new Vector2(1, 1);
-                ct.offsetMin = new Vector2(10, 0);
-                ct.offsetMax = new Vector2(-34, 0);
+                ct.offsetMin = new Vector2(LeftPad, 0);
+                ct.offsetMax = new Vector2(-ArrowRoom, 0);
                 cap.verticalAlignment = VerticalAlignmentOptions.Middle;
             }
 

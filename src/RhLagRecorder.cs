@@ -925,7 +925,7 @@ namespace NorriDor
 
             var r = new StringBuilder();
             r.AppendLine("BRAVILOR LAG REPORT");
-            r.AppendLine($"Recorded {startedAt}, {(int)seconds / 60}:{(int)seconds % 60:00} min ({reason}). Made by NorriDor 1.7.1 (Support > Record lag).");
+            r.AppendLine($"Recorded {startedAt}, {(int)seconds / 60}:{(int)seconds % 60:00} min ({reason}). Made by {Plugin.ModName} {Plugin.Version} (Support > Record lag).");
             r.AppendLine($"Valheim {RhSupport.GameVersion()}, Unity {Application.unityVersion}, {SystemInfo.operatingSystem}");
             r.AppendLine($"PC: {SystemInfo.processorType} ({SystemInfo.processorCount} threads), {SystemInfo.systemMemorySize / 1024f:0} GB RAM, {SystemInfo.graphicsDeviceName} ({SystemInfo.graphicsMemorySize / 1024f:0.#} GB, {SystemInfo.graphicsDeviceType})");
             r.AppendLine($"Screen: {Screen.width}x{Screen.height} {Screen.fullScreenMode}, {Screen.currentResolution.refreshRateRatio.value:0} Hz, vsync {(QualitySettings.vSyncCount > 0 ? "on" : "off")}, fps limit {(Application.targetFrameRate > 0 ? Application.targetFrameRate.ToString() : "none")}");

@@ -121,7 +121,7 @@ namespace NorriDor {
         Blank(), Rule(), Blank(),
         Centre(new Line().Add("R  U  N  E  H  E  I  M", ConsoleColor.Yellow)),
         Blank(),
-        Centre(new Line().Add("NorriDor 1.7.1", ConsoleColor.Gray)),
+        Centre(new Line().Add(Plugin.ModName + " " + Plugin.Version, ConsoleColor.Gray)),
         Centre(new Line().Add("loading the Bravilor mods ...", ConsoleColor.DarkGray)),
         Rule(), Blank(),
       }, LogLevel.Info);
@@ -148,7 +148,7 @@ namespace NorriDor {
       // name.
       List<PluginInfo> mine = Chainloader.PluginInfos.Values
         .Where(p => p.Metadata.GUID.StartsWith("welnelix.", StringComparison.OrdinalIgnoreCase))
-        .OrderBy(p => p.Metadata.GUID == "welnelix.norridor" ? 0 : 1).ThenBy(p => p.Metadata.Name, StringComparer.OrdinalIgnoreCase)
+        .OrderBy(p => p.Metadata.GUID == Plugin.Guid ? 0 : 1).ThenBy(p => p.Metadata.Name, StringComparer.OrdinalIgnoreCase)
         .ToList();
       // Example: a longest name of 30 characters gives a 32-column name field. The field is never
       // narrower than 26, even with no mods.

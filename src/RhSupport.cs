@@ -344,7 +344,7 @@ namespace NorriDor
 
       void Build()
       {
-        root = new GameObject("NorriDor_LagBadge [NoBravilorTheme]");
+        root = new GameObject("NorriDor_LagBadge " + RhTheme.NeverTag);
         UnityEngine.Object.DontDestroyOnLoad(root);
 
         var canvas = root.AddComponent<Canvas>();
