@@ -69,7 +69,7 @@ namespace NorriDor
         int patchAt, patchedOk, patchedBad, skippedCap;
         Harmony harmony;
         const string HarmonyId = "welnelix.norridor.lagrecorder";
-        StreamWriter now;
+        StreamWriter nowWriter;
 
         // ---- Recording ----
         static volatile bool on;
@@ -79,7 +79,7 @@ namespace NorriDor
         readonly float[] ring = new float[120], sorted = new float[120];
         int ringN, ringI, sinceMedian;
         float median = 16.7f;
-        int gc0;
+        int lastGc;
         float startTime, lastBadge;
         string startedAt;
         string reason;
@@ -122,9 +122,9 @@ namespace NorriDor
         internal static void Start()
         {
             if (me != null) return;
-            var o = new GameObject("NorriDor_LagRecorder");
-            UnityEngine.Object.DontDestroyOnLoad(o);
-            me = o.AddComponent<RhLagRecorder>();
+            var go = new GameObject("NorriDor_LagRecorder");
+            UnityEngine.Object.DontDestroyOnLoad(go);
+            me = go.AddComponent<RhLagRecorder>();
             me.Begin();
             RhSupport.LagStateChanged();
         }
@@ -181,9 +181,9 @@ namespace NorriDor
         {
             bool Skip(Assembly a)
             {
-                var nf = a.GetName().Name;
-                return nf.StartsWith("BepInEx") || nf.StartsWith("0Harmony") || nf.StartsWith("Mono") || nf.StartsWith("HarmonyX")
-                    || nf.StartsWith("Unity") || nf.StartsWith("System") || nf.StartsWith("assembly_");
+                var asmName = a.GetName().Name;
+                return asmName.StartsWith("BepInEx") || asmName.StartsWith("0Harmony") || asmName.StartsWith("Mono") || asmName.StartsWith("HarmonyX")
+                    || asmName.StartsWith("Unity") || asmName.StartsWith("System") || asmName.StartsWith("assembly_");
             }
             var byAsm = new Dictionary<Assembly, Mod>();
             var byGuid = new Dictionary<string, Mod>(StringComparer.OrdinalIgnoreCase);
@@ -200,8 +200,8 @@ namespace NorriDor
             var self = typeof(RhLagRecorder).Assembly;
             whole.Clear();     // decisions depend on which assemblies are loaded now, not later
 
-            var out1 = new List<KeyValuePair<MethodBase, Timed>>();
-            var out2 = new List<KeyValuePair<MethodBase, Timed>>();
+            var ownMethods = new List<KeyValuePair<MethodBase, Timed>>();
+            var patchMethods = new List<KeyValuePair<MethodBase, Timed>>();
             var seen = new HashSet<MethodBase>();
 
             Mod ModOf(Assembly a)
@@ -256,7 +256,7 @@ namespace NorriDor
                     {
                         if (t.IsGenericTypeDefinition || !typeof(MonoBehaviour).IsAssignableFrom(t)) continue;
                         foreach (var name in frameNames)
-                            Take(out1, t.GetMethod(name, BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null), mod, "");
+                            Take(ownMethods, t.GetMethod(name, BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null), mod, "");
                     }
                     catch { }
                 }
@@ -285,13 +285,13 @@ namespace NorriDor
                     // assembly, is billed to the plugin whose GUID matches the patch owner.
                     if (mod == null && p.owner != null) byGuid.TryGetValue(p.owner, out mod);
                     if (mod == null || Skip(pm.DeclaringType.Assembly)) continue;
-                    Take(out2, pm, mod, dest);
+                    Take(patchMethods, pm, mod, dest);
                 }
             }
             // The mods' own methods come first and patches after. When the cap is reached, it is
             // the later patch entries that go untimed.
-            out1.AddRange(out2);
-            return out1;
+            ownMethods.AddRange(patchMethods);
+            return ownMethods;
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ namespace NorriDor
         {
             try
             {
-                now?.Dispose(); now = null;
+                nowWriter?.Dispose(); nowWriter = null;
                 if (File.Exists(NowFile)) File.Delete(NowFile);
             }
             catch (Exception e) { RhSafe.Swallowed(e); }
@@ -545,9 +545,9 @@ namespace NorriDor
                     // The file is opened with FileShare.Read and flushed before each Patch call.
                     // If the game dies inside Patch, this method's key is already the last line on
                     // disk.
-                    if (now == null) now = new StreamWriter(new FileStream(NowFile, FileMode.Create, FileAccess.Write, FileShare.Read));
-                    now.WriteLine(Key(kv.Key));
-                    now.Flush();
+                    if (nowWriter == null) nowWriter = new StreamWriter(new FileStream(NowFile, FileMode.Create, FileAccess.Write, FileShare.Read));
+                    nowWriter.WriteLine(Key(kv.Key));
+                    nowWriter.Flush();
                 }
                 catch (Exception e) { RhSafe.Swallowed(e); }
                 try
@@ -606,9 +606,9 @@ namespace NorriDor
                 catch { }
             }
             recs = list.ToArray();
-            // gc0 starts at the current count, so the first frame only sees collections made after
+            // lastGc starts at the current count, so the first frame only sees collections made after
             // recording began.
-            gcStart = gc0 = GC.CollectionCount(0);
+            gcStart = lastGc = GC.CollectionCount(0);
             heapPeak = heapStart = GC.GetTotalMemory(false);
             unityPeak = unityStart = Profiler.GetTotalAllocatedMemoryLong();
             startTime = Time.realtimeSinceStartup;
@@ -665,7 +665,7 @@ namespace NorriDor
 
             // Garbage collections since the last frame.
             int gc = GC.CollectionCount(0);
-            int gcs = gc - gc0; gc0 = gc;
+            int gcs = gc - lastGc; lastGc = gc;
 
             // Memory: the script side shrinks at each garbage collection, the engine side
             // only at scene changes - they're two different kinds of leak.
@@ -751,7 +751,7 @@ namespace NorriDor
 
         // ---------------------------------------------------------------- The timing prefix
 
-        struct St
+        struct TimingStart
         {
             public long T;
             public long Mem;
@@ -765,7 +765,7 @@ namespace NorriDor
         /// Only main-thread calls are timed. The depth limit of 127 keeps ++depth inside the
         /// 128-slot child arrays.
         /// </summary>
-        static void Pre(out St __state)
+        static void Pre(out TimingStart __state)
         {
             if (!on || depth >= 127 || Thread.CurrentThread.ManagedThreadId != mainThread)   // only the main thread is timed
             { __state = default; return; }
@@ -773,7 +773,7 @@ namespace NorriDor
             childMem[depth] = 0;
             // Depth holds the value after the increment, so the matching Fin can put depth back to
             // the caller's level.
-            __state = new St { T = Stopwatch.GetTimestamp(), Mem = GC.GetTotalMemory(false), Depth = ++depth };
+            __state = new TimingStart { T = Stopwatch.GetTimestamp(), Mem = GC.GetTotalMemory(false), Depth = ++depth };
         }
 
         /// <summary>
@@ -781,7 +781,7 @@ namespace NorriDor
         /// child inside it took 4 ms, the child adds 4 to the parent's slot, so the parent is
         /// billed 6. Bytes are split the same way.
         /// </summary>
-        static void Fin(St __state, MethodBase __originalMethod)
+        static void Fin(TimingStart __state, MethodBase __originalMethod)
         {
             if (__state.T == 0) return;
             long dt = Stopwatch.GetTimestamp() - __state.T;
@@ -930,8 +930,8 @@ namespace NorriDor
             r.AppendLine($"PC: {SystemInfo.processorType} ({SystemInfo.processorCount} threads), {SystemInfo.systemMemorySize / 1024f:0} GB RAM, {SystemInfo.graphicsDeviceName} ({SystemInfo.graphicsMemorySize / 1024f:0.#} GB, {SystemInfo.graphicsDeviceType})");
             r.AppendLine($"Screen: {Screen.width}x{Screen.height} {Screen.fullScreenMode}, {Screen.currentResolution.refreshRateRatio.value:0} Hz, vsync {(QualitySettings.vSyncCount > 0 ? "on" : "off")}, fps limit {(Application.targetFrameRate > 0 ? Application.targetFrameRate.ToString() : "none")}");
             r.AppendLine("Game graphics: " + GameGraphics());
-            var rp = BravilorPerformanceLine();
-            if (rp != null) r.AppendLine("Bravilor Performance: " + rp);
+            var perfLine = BravilorPerformanceLine();
+            if (perfLine != null) r.AppendLine("Bravilor Performance: " + perfLine);
             r.AppendLine("Playing: " + Where());
             r.AppendLine();
 
@@ -1050,12 +1050,12 @@ namespace NorriDor
             try
             {
                 // Without that plugin the line is left out of the report.
-                if (!Chainloader.PluginInfos.TryGetValue("welnelix.bravilorperformance", out var rp) || rp.Instance == null) return null;
+                if (!Chainloader.PluginInfos.TryGetValue("welnelix.bravilorperformance", out var perf) || perf.Instance == null) return null;
                 // The upscaling, render and graphics settings, as they were at recording time.
                 var keep = new[] { "Upscaler", "Adaptive resolution", "Graphics", "Rendering", "Shadows" };
-                var all = rp.Instance.Config.Keys.Where(k => Array.Exists(keep, s => s == k.Section));
+                var all = perf.Instance.Config.Keys.Where(k => Array.Exists(keep, s => s == k.Section));
                 // At most 40 settings are listed.
-                return string.Join("; ", all.Select(k => k.Section + " > " + k.Key + " = " + rp.Instance.Config[k].BoxedValue).Take(40));
+                return string.Join("; ", all.Select(k => k.Section + " > " + k.Key + " = " + perf.Instance.Config[k].BoxedValue).Take(40));
             }
             catch (Exception e) { RhSafe.Swallowed(e); return null; }
         }

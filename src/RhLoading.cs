@@ -28,19 +28,19 @@ namespace NorriDor
                     return false;
                 }
 
-                // hold true here means the hold ends: the property then returns false and clears
+                // True ends the hold: the property then returns false and clears
                 // the state below. False keeps the game's loading screen up.
-                bool hold;
+                bool release;
 
                 // A world that never settles lifts the hold after two minutes.
                 if (Time.unscaledTime - holdStart > 120f)
                 {
-                    hold = true;
+                    release = true;
                 }
                 else if (Player.m_localPlayer == null)
                 {
                     // Until the local player spawns, the screen stays up.
-                    hold = false;
+                    release = false;
                 }
                 else
                 {
@@ -80,17 +80,17 @@ namespace NorriDor
                     // of quiet, plus either 15 fast frames in a row or more than 3 s of quiet.
                     // Example: spawn at 10 s and the last step done at 11 s gives release just
                     // after 12 s with smooth frames, otherwise just after 14 s.
-                    hold = !Active && Time.unscaledTime - spawnedAt > 1.5f && quiet > 1f && (smooth >= 15 || quiet > 3f);
+                    release = !Active && Time.unscaledTime - spawnedAt > 1.5f && quiet > 1f && (smooth >= 15 || quiet > 3f);
 
                     // An enemy nearby lifts the screen at once.
-                    if (!hold && EnemyNear(Player.m_localPlayer))
+                    if (!release && EnemyNear(Player.m_localPlayer))
                     {
-                        hold = true;
+                        release = true;
                         Plugin.Log?.LogInfo("Loading: an enemy is near, the loading screen lifts now.");
                     }
                 }
 
-                if (hold)
+                if (release)
                 {
                     // holdDoneFor stops Begin from starting a second hold for the same Game. The
                     // timers reset for the next Game.

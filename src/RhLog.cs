@@ -23,11 +23,11 @@ namespace NorriDor {
     public static void Note(string guid, string note) { if (!string.IsNullOrEmpty(guid)) Notes[guid] = note; }
 
     // BepInEx's console colour control, found by reflection.
-    static readonly Type CM = typeof(Paths).Assembly.GetType("BepInEx.ConsoleManager");
+    static readonly Type ConsoleManagerType = typeof(Paths).Assembly.GetType("BepInEx.ConsoleManager");
     /// <summary>
     /// Null when BepInEx lacks the method; Write then falls back to one plain log entry.
     /// </summary>
-    static readonly MethodInfo SetColour = CM?.GetMethod("SetConsoleColor", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+    static readonly MethodInfo SetColour = ConsoleManagerType?.GetMethod("SetConsoleColor", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
 
     class ErrorCounter : ILogListener {
       public readonly Dictionary<string, int> Errors = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -69,9 +69,9 @@ namespace NorriDor {
 
     // A static member of BepInEx's ConsoleManager, read whether it is a property or a field.
     static object Static(string name) {
-      PropertyInfo p = CM?.GetProperty(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+      PropertyInfo p = ConsoleManagerType?.GetProperty(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
       if (p != null) return p.GetValue(null, null);
-      FieldInfo f = CM?.GetField(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+      FieldInfo f = ConsoleManagerType?.GetField(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
       return f?.GetValue(null);
     }
     /// <summary>

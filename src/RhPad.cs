@@ -959,14 +959,14 @@ namespace NorriDor
             private static TMP_FontAsset GameFont()
             {
                 if (gameFont != null) return gameFont;
-                TMP_FontAsset gothic = null;
+                TMP_FontAsset anyAveria = null;
                 foreach (var f in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
                 {
                     if (f == null || f.name.IndexOf("Averia", StringComparison.OrdinalIgnoreCase) < 0) continue;
                     if (f.name.IndexOf("Bold", StringComparison.OrdinalIgnoreCase) >= 0) return gameFont = f;
-                    if (gothic == null) gothic = f;
+                    if (anyAveria == null) anyAveria = f;
                 }
-                return gameFont = gothic;
+                return gameFont = anyAveria;
             }
 
             /// <summary>Shows the open page's button hints under it while the controller
@@ -1506,15 +1506,15 @@ namespace NorriDor
                 var af = GameFont();
                 if ((object)af != null) world.font = af;
                 // the dim band behind the line, a little wider and taller than the text
-                var bandRt = new GameObject("band", typeof(RectTransform), typeof(Image));
-                var bandTf = (RectTransform)bandRt.transform;
+                var bandGo = new GameObject("band", typeof(RectTransform), typeof(Image));
+                var bandTf = (RectTransform)bandGo.transform;
                 bandTf.SetParent(go.transform, false);
                 bandTf.SetAsFirstSibling();
                 bandTf.anchorMin = Vector2.zero;
                 bandTf.anchorMax = Vector2.one;
                 bandTf.offsetMin = new Vector2(-30f, -4f);
                 bandTf.offsetMax = new Vector2(30f, 4f);
-                var bandImg = bandRt.GetComponent<Image>();
+                var bandImg = bandGo.GetComponent<Image>();
                 bandImg.raycastTarget = false;
                 bandImg.sprite = Band();
                 bandImg.color = new Color(0f, 0f, 0f, 0.55f);

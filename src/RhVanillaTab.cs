@@ -26,7 +26,7 @@ namespace NorriDor
         private const float LabelW = 250f;
 
         // The game's tooltip field, found on the tooltip script its own rows carry.
-        private static FieldInfo tooltipPrefab;
+        private static FieldInfo tooltipField;
 
         // The game's tooltip script, borrowed while the tab is being built; null otherwise.
         private static Component tipLike;
@@ -201,8 +201,8 @@ namespace NorriDor
             // The game's rows carry a tooltip script; it's borrowed to give the new rows the same tips.
             var tipRow = sliderPrefab.GetComponentInChildren(AccessTools.TypeByName("Valheim.SettingsGui.SettingsTooltip"), true);
             // Looked up once; later builds reuse the field.
-            if (tooltipPrefab == null && tipRow != null)
-                tooltipPrefab = AccessTools.Field(tipRow.GetType(), "m_tooltip");
+            if (tooltipField == null && tipRow != null)
+                tooltipField = AccessTools.Field(tipRow.GetType(), "m_tooltip");
 
             // Kept only until this build ends, so AddTooltip works from a custom row's Build.
             tipLike = tipRow;
@@ -380,7 +380,7 @@ namespace NorriDor
         {
             // No tip is made for a row without description text, or before the game's tooltip was
             // found.
-            if (on == null || string.IsNullOrEmpty(text) || like == null || tooltipPrefab == null) return;
+            if (on == null || string.IsNullOrEmpty(text) || like == null || tooltipField == null) return;
 
             // The tip needs a selectable to hover on; a non-interactive one is added where none is found.
             sel = sel ?? on.GetComponent<Selectable>() ?? on.GetComponentInParent<Selectable>();
@@ -411,7 +411,7 @@ namespace NorriDor
         /// </summary>
         public static bool AddTooltip(GameObject on, string title, string text)
         {
-            if (tipLike == null || tooltipPrefab == null) return false;
+            if (tipLike == null || tooltipField == null) return false;
             Tip(on, tipLike, title, text);
             return true;
         }
@@ -545,9 +545,9 @@ namespace NorriDor
             r.anchorMin = r.anchorMax = r.pivot;
             // E.g. row 50 high, game box 40: 40 stays at least 30, then is capped to max(28, 50 -
             // 12) = 38.
-            float srcH = ((RectTransform)template.transform).rect.height, ch2 = Mathf.Max(30f, src.rect.height);
-            if (srcH > 10f) { ch2 = Mathf.Min(ch2, Mathf.Max(28f, srcH - 12f)); }
-            r.sizeDelta = new Vector2(Mathf.Max(220f, src.rect.width), ch2);
+            float rowH = ((RectTransform)template.transform).rect.height, boxH = Mathf.Max(30f, src.rect.height);
+            if (rowH > 10f) { boxH = Mathf.Min(boxH, Mathf.Max(28f, rowH - 12f)); }
+            r.sizeDelta = new Vector2(Mathf.Max(220f, src.rect.width), boxH);
             r.anchoredPosition = Vector2.zero;
             RhDropdownFit.Fit(dd, Mathf.Max(220f, src.rect.width), 500f);
             // Clamped so a stored index outside the options still selects a real entry.
@@ -575,7 +575,7 @@ namespace NorriDor
         {
             var r = NewRow(list, "Custom", 790f, 10f);
             // Starts 10 high until the build reports its height.
-            RectTransform box = new GameObject("Box", typeof(RectTransform)).transform as RectTransform; // start small until the build reports its height
+            RectTransform box = new GameObject("Box", typeof(RectTransform)).transform as RectTransform;
             box.SetParent(r, false);
             box.anchorMin = box.anchorMax = box.pivot = new Vector2(0f, 1f);
             box.anchoredPosition = new Vector2(-258f, 0f); // lined up with the labels' left edge

@@ -198,7 +198,7 @@ namespace NorriDor
         {
             if (tabs.Count < 2) return;
             var existing = tabs.Take(tabs.Count - 1).ToList();
-            float lo = existing.Min(r => cx(r) - r.rect.width / 2f), hi = existing.Max(r => cx(r) + r.rect.width / 2f);
+            float lo = existing.Min(r => CentreX(r) - r.rect.width / 2f), hi = existing.Max(r => CentreX(r) + r.rect.width / 2f);
 
             var group = tabs[0].parent.GetComponent<HorizontalLayoutGroup>();
             if (group != null)
@@ -210,7 +210,7 @@ namespace NorriDor
             }
             else
             {
-                var ordered = existing.OrderBy(cx).ToList();
+                var ordered = existing.OrderBy(CentreX).ToList();
                 ordered.Add(tabs[tabs.Count - 1]);
                 // With three native tabs spanning 600 units, each of the four slots becomes 150
                 // wide. lo and hi are measured before any tab is resized.
@@ -220,7 +220,7 @@ namespace NorriDor
                     var t = ordered[i];
                     t.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, step);
                     var p = t.localPosition;
-                    // Converts the slot centre back to a pivot position, the inverse of cx. For
+                    // Converts the slot centre back to a pivot position, the inverse of CentreX. For
                     // example, with lo 0, hi 600 and three native tabs, step is 150. Slot 0 has
                     // its centre at 75, so a tab with pivot x 0 gets p.x 0.
                     p.x = lo + step * (i + 0.5f) - (0.5f - t.pivot.x) * step;
@@ -404,11 +404,11 @@ namespace NorriDor
 
             // ----- control rows -----
             var row = NewRect("Row", content);
-            var le2 = row.gameObject.AddComponent<LayoutElement>();
+            var rowLayout = row.gameObject.AddComponent<LayoutElement>();
             // This assumes about 62 characters per line. A 130-character description gives 3 lines
             // and a height of 30 + 57 + 6 = 93; rows with no description get the 52 minimum.
             int lines = string.IsNullOrEmpty(r.Desc) ? 0 : Mathf.CeilToInt(r.Desc.Length / 62f);
-            le2.minHeight = le2.preferredHeight = Mathf.Max(52f, 30f + lines * 19f + 6f);
+            rowLayout.minHeight = rowLayout.preferredHeight = Mathf.Max(52f, 30f + lines * 19f + 6f);
 
             var texts = NewRect("Texts", row);
             texts.anchorMin = new Vector2(0f, 0f);
@@ -428,25 +428,25 @@ namespace NorriDor
             // The right 50 units are left free for the reset button, which is 44 wide.
             control.anchoredPosition = new Vector2(-50f, 0f);
 
-            Selectable control2 = null;
+            Selectable selectable = null;
             switch (r.Kind)
             {
                 case RhSettings.Kind.Toggle:
                 {
-                    var t2 = Copy(toggleT, control);
-                    if (t2 != null)
+                    var toggle = Copy(toggleT, control);
+                    if (toggle != null)
                     {
-                        Place(t2.transform, new Vector2(1f, 0.5f), Vector2.zero);
-                        var rt = (RectTransform)t2.transform; var tsz = ((RectTransform)toggleT.transform).rect.size;
+                        Place(toggle.transform, new Vector2(1f, 0.5f), Vector2.zero);
+                        var rt = (RectTransform)toggle.transform; var tsz = ((RectTransform)toggleT.transform).rect.size;
                         // Template sizes of 4 or less mean it was never laid out; in that case the
                         // clone keeps its own size. Otherwise the size is capped at 60.
                         if (tsz.x > 4 && tsz.y > 4) rt.sizeDelta = new Vector2(Mathf.Min(tsz.x, 60f), Mathf.Min(tsz.y, 60f));
-                        Mute(t2.onValueChanged);
-                        t2.onValueChanged.AddListener(v => r.Set?.Invoke(v));
+                        Mute(toggle.onValueChanged);
+                        toggle.onValueChanged.AddListener(v => r.Set?.Invoke(v));
                         // Writing without notify keeps a sync from the setting from calling Set
                         // back.
-                        refresh.Add(() => { bool on = r.Get(); if (t2.isOn != on) t2.SetIsOnWithoutNotify(on); });
-                        control2 = t2;
+                        refresh.Add(() => { bool on = r.Get(); if (toggle.isOn != on) toggle.SetIsOnWithoutNotify(on); });
+                        selectable = toggle;
                     }
                     break;
                 }
@@ -490,7 +490,7 @@ namespace NorriDor
                             string txt = r.Fmt != null ? r.Fmt(v) : v.ToString("0.##");
                             if (value.text != txt) value.text = txt;
                         });
-                        control2 = s;
+                        selectable = s;
                     }
                     break;
                 }
@@ -527,7 +527,7 @@ namespace NorriDor
                             if (dd.value != cur && cur >= 0 && cur < r.Options.Length) dd.SetValueWithoutNotify(cur);
                             else if (!same) dd.RefreshShownValue();
                         });
-                        control2 = dd;
+                        selectable = dd;
                         break;
                     }
                     // Cycles with wraparound: with 3 options, index 2 goes to 0, and an index of
@@ -537,19 +537,19 @@ namespace NorriDor
                     var bText = b.GetComponentInChildren<Text>(true);
                     // An index outside the options shows an empty label.
                     refresh.Add(() => { int i = r.GetI(); string txt = r.Options != null && i >= 0 && i < r.Options.Length ? "< " + r.Options[i] + " >" : ""; if (bText != null && bText.text != txt) bText.text = txt; });
-                    control2 = b;
+                    selectable = b;
                     break;
                 }
                 case RhSettings.Kind.Field:
                 {
-                    control2 = MakeField(control, r, title);
+                    selectable = MakeField(control, r, title);
                     break;
                 }
                 case RhSettings.Kind.Button:
                 {
                     var b = MakeButton(control, r.ButtonText ?? "Go", () => r.Click?.Invoke(), 40f);
                     Place(b.transform, new Vector2(1f, 0.5f), new Vector2(220f, 40f));
-                    control2 = b;
+                    selectable = b;
                     break;
                 }
             }
@@ -573,7 +573,7 @@ namespace NorriDor
                 // A row with no Active test is always enabled; a disabled row is dimmed to 45%
                 // alpha.
                 bool on = r.Active == null || r.Active();
-                if (control2 != null && control2.interactable != on) control2.interactable = on;
+                if (selectable != null && selectable.interactable != on) selectable.interactable = on;
                 float a = on ? 1f : 0.45f;
                 // The description's alpha changes only with the title's; the two are set together.
                 if (!Mathf.Approximately(title.alpha, a)) { title.alpha = a; if (desc != null) desc.alpha = a; }
@@ -662,15 +662,15 @@ namespace NorriDor
             vp.gameObject.AddComponent<RectMask2D>();
 
             var text = Label(vp, "", 18f, Color.white);
-            var trt3 = text.rectTransform;
-            trt3.anchorMin = Vector2.zero;
-            trt3.anchorMax = Vector2.one;
-            trt3.offsetMax = trt3.offsetMin = Vector2.zero;
+            var textRect = text.rectTransform;
+            textRect.anchorMin = Vector2.zero;
+            textRect.anchorMax = Vector2.one;
+            textRect.offsetMax = textRect.offsetMin = Vector2.zero;
             text.alignment = TextAlignmentOptions.MidlineLeft;
             if (like != null) text.font = like.font;
             // the input field moves its own text, so no layout may place it
-            var le2 = text.GetComponent<LayoutElement>();
-            if (le2 != null) le2.ignoreLayout = true;
+            var rowLayout = text.GetComponent<LayoutElement>();
+            if (rowLayout != null) rowLayout.ignoreLayout = true;
 
             var f = rt.gameObject.AddComponent<TMP_InputField>();
             f.textViewport = vp;
@@ -738,7 +738,7 @@ namespace NorriDor
         }
 
         // a tab's horizontal centre in its parent's space
-        internal static float cx(RectTransform r)
+        internal static float CentreX(RectTransform r)
         {
             // For example, x 100, pivot 0 and width 200 give a centre of 200.
             return r.localPosition.x + (0.5f - r.pivot.x) * r.rect.width;
