@@ -8,7 +8,7 @@ namespace NorriDor;
 
 /// <summary>
 ///   Registry of Settings pages plus a dozen row helpers, so each add-on adds its own page
-///   without knowing how the tab is built (Settings.cs).
+///   without knowing how the tab is built (VanillaSettingsTab.cs).
 ///
 ///   A page can also show up inside a vanilla settings tab; where that is off or unusable
 ///   it shows on the BRAVILOR tab only. Add-ons do not care either way.
