@@ -669,8 +669,8 @@ namespace NorriDor
             text.alignment = TextAlignmentOptions.MidlineLeft;
             if (like != null) text.font = like.font;
             // the input field moves its own text, so no layout may place it
-            var rowLayout = text.GetComponent<LayoutElement>();
-            if (rowLayout != null) rowLayout.ignoreLayout = true;
+            var textLayout = text.GetComponent<LayoutElement>();
+            if (textLayout != null) textLayout.ignoreLayout = true;
 
             var f = rt.gameObject.AddComponent<TMP_InputField>();
             f.textViewport = vp;
